@@ -1,0 +1,32 @@
+namespace TelreLia.MediaNode.Cast;
+
+public static class CastLan
+{
+    /// <summary>
+    /// Returns the first IPv4 address on an interface that is up, skipping loopback and 169.254.x.x
+    /// link-local addresses, or null when none exists.
+    /// </summary>
+    public static string? FirstUnicastIpv4()
+    {
+        foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+            if (nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
+            foreach (var ua in nic.GetIPProperties().UnicastAddresses)
+            {
+                if (ua.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
+                if (System.Net.IPAddress.IsLoopback(ua.Address)) continue;
+                var bytes = ua.Address.GetAddressBytes();
+                if (bytes.Length == 4 && bytes[0] == 169 && bytes[1] == 254) continue;
+                return ua.Address.ToString();
+            }
+        }
+        return null;
+    }
+
+    public static string AdvertisedHost()
+    {
+        var lan = FirstUnicastIpv4();
+        return lan ?? System.Net.IPAddress.Loopback.ToString();
+    }
+}
