@@ -101,7 +101,7 @@ public sealed class CastSendSink : IMediaSink
                 _ffmpegPath, _hlsDir, _logger,
                 Math.Max(160, _def.Width), Math.Max(90, _def.Height),
                 _def.Fps <= 0 ? 30 : _def.Fps,
-                sendVideo, sendAudio: true);
+                sendVideo, withAudio: true);
             await _encoder.StartAsync(ct).ConfigureAwait(false);
 
             // The pump starts before the HTTP server so the encoder is already getting frames, and
@@ -222,8 +222,7 @@ public sealed class CastSendSink : IMediaSink
             ];
             // The sidecar is started with --detach, so an exit after 800 ms with code 0 (or no
             // exit yet) counts as success; only a non-zero exit in that window counts as failure.
-            _sidecar = AirPlaySidecar.Start(binary, args, autoAnswerAuthPin: false, logToTerminal: false,
-                remoteActionJson: null, traceFilePath: null);
+            _sidecar = AirPlaySidecar.Start(binary, args, redirectInput: false, redirectOutput: false);
             await Task.Delay(800, ct).ConfigureAwait(false);
             // A null ExitCode is treated as 0, so that case is not counted as a failure.
             if (_sidecar.HasExited && (_sidecar.ExitCode ?? 0) != 0)
@@ -327,8 +326,7 @@ public sealed class CastSendSink : IMediaSink
                         (target.Port <= 0 ? 8009 : target.Port).ToString(),
                     ];
                     await using AirPlaySidecar stop = AirPlaySidecar.Start(
-                        binary, stopArgs, autoAnswerAuthPin: false, logToTerminal: false,
-                        remoteActionJson: null, traceFilePath: null);
+                        binary, stopArgs, redirectInput: false, redirectOutput: false);
                     // Gives the stop command time to reach the device before the await using
                     // disposes its process.
                     await Task.Delay(400).ConfigureAwait(false);

@@ -145,7 +145,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
         var args = AirPlayUxPlayArgs.Build(ReceiverName, audioPort, videoPort, port);
         _logger.LogInformation("AirPlay receive '{Id}' spawning UxPlay as '{Name}' videoDump={Video} ffmpeg={Ffmpeg}",
             Id, ReceiverName, videoPort, _ffmpegPath != null);
-        _sidecar = AirPlaySidecar.Start(uxplay, args, useStdIn: false, useStdOut: false, logger: _logger);
+        _sidecar = AirPlaySidecar.Start(uxplay, args, redirectInput: false, redirectOutput: false, logger: _logger);
 
         // UxPlay gets 700 ms to fail at startup; an exit within that window counts as a failed
         // open and triggers teardown, while a later exit is left to the ingest loop.
@@ -291,7 +291,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
     private async Task OpenShairportAsync(string shairport, CancellationToken ct)
     {
         _sidecar = AirPlaySidecar.Start(shairport, new[] { "-a", ReceiverName, "-o", "stdout" },
-            useStdIn: false, useStdOut: true, logger: _logger);
+            redirectInput: false, redirectOutput: true, logger: _logger);
 
         await Task.Delay(500, ct).ConfigureAwait(false);
         if (_sidecar.HasExited)
