@@ -1607,7 +1607,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
         float pan,
         float tilt,
         float zoom,
-        bool speed)
+        bool latchLocal)
     {
         var src = GetSource(sourceId);
         if (src is null)
@@ -1617,8 +1617,8 @@ public sealed partial class MediaGraph : IAsyncDisposable
         if (!ptz.PtzSupported)
             return (true, false, null);
         // Both pan/tilt and zoom are always sent; it fails only if both are rejected.
-        var panOk = ptz.TryPanTilt(pan, tilt, speed);
-        var zoomOk = ptz.TryZoom(zoom, speed);
+        var panOk = ptz.TryPanTilt(pan, tilt, latchLocal);
+        var zoomOk = ptz.TryZoom(zoom, latchLocal);
         if (!panOk && !zoomOk)
             return (false, true, "PTZ command was not accepted");
         return (true, true, null);

@@ -163,7 +163,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
         builder.Logging.AddSimpleConsole(o => o.SingleLine = true);
 
         var app = builder.Build();
-        app.MapGrpcService<MediaNodeGrpcService>();
+        app.MapGrpcService<MediaNodeControlService>();
         MapJsonApi(app);
 
         try
@@ -216,7 +216,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
                         error = src?.Error,
                         hasVideo = src?.HasVideo ?? false,
                         hasAudio = src?.HasAudio ?? false,
-                        ptzSupported = src is TelreLia.MediaNode.Ptz.IPtzControllable ptz && ptz.PtzSupported,
+                        ptzSupported = src is IPtzControllable ptz && ptz.PtzSupported,
                         ndiRecvStats = _graph.TryGetNdiRecvStats(id),
                         audioPeakMax = peakMax,
                         audioChannels = channels,
@@ -367,7 +367,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
             var items = _graph.ListGpuShareSources(kind);
             return Results.Json(new
             {
-                items = items.Select(s => new { name = s.Name, description = s.Description }),
+                items = items.Select(s => new { name = s.Name, description = s.Kind }),
             }, json);
         });
 
@@ -378,11 +378,11 @@ public sealed class MediaNodeHost : IAsyncDisposable
             {
                 streams = streams.Select(s => new
                 {
-                    name = s.Name,
+                    name = s.Label,
                     channels = s.Channels,
                     sampleRate = s.SampleRate,
-                    bitDepth = s.BitDepth,
-                    transport = s.Transport,
+                    bitDepth = 24, // the L24 payload the AES67 sink sends
+                    transport = $"rtp://{s.MulticastAddress}:{s.Port}",
                 }),
             }, json);
         });
@@ -570,7 +570,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
         app.MapPost("/v1/showserver/connect", async (ShowServerConnectJson body, CancellationToken ct) =>
         {
             var st = await _graph.ShowServer.ConnectAsync(
-                new ShowServerConnectRequest(body.BaseUrl, body.Username, body.Password, body.Token, body.RtcUrl, body.DirectRtcUrls),
+                new TelreLia.MediaNode.ShowServer.ShowServerConnectRequest(body.BaseUrl, body.Username, body.Password, body.Token, body.RtcUrl, body.DirectRtcUrls),
                 ct).ConfigureAwait(false);
             return Results.Json(st, json, statusCode: st.Connected ? 200 : 401);
         });

@@ -7,6 +7,9 @@ using System.Threading.Channels;
 
 namespace TelreLia.MediaNode.Rtc;
 
+// Inside the namespace, so that LiveKit's class wins over the namespace TelreLia.VideoSource.
+using VideoSource = LiveKit.Rtc.VideoSource;
+
 /// <summary>
 /// Publishes program video (and, when keyed, a separate mask track) plus audio into one LiveKit
 /// room. Frames are pushed through bounded channels; each pump task is their single reader.

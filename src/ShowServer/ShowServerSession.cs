@@ -153,7 +153,7 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
                 return Array.Empty<InteractiveInfo>();
             var full = await Task.WhenAll(summaries.Select(summary => FetchInteractiveAsync(http, summary, ct)))
                 .ConfigureAwait(false);
-            return full.ToList();
+            return (IReadOnlyList<InteractiveInfo>)full.ToList();
         }, ct).ConfigureAwait(false);
     }
 

@@ -58,7 +58,7 @@ public sealed class FfmpegSendSink : IMediaSink
 
         // The URL is rewritten once on open and saved back to Url, so a second open receives the
         // prepared form.
-        Url = FfmpegReceiveSource.PrepareUrl(Url, Kind, transcode: false);
+        Url = FfmpegReceiveSource.PrepareUrl(Url, Kind, _def.Listen);
         int w = Math.Max(160, _def.Width);
         int h = Math.Max(90, _def.Height);
         int fps = Math.Clamp(_def.Fps <= 0 ? 30 : _def.Fps, 1, 120);

@@ -138,7 +138,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                     {
                         onTrack = (_, e) =>
                         {
-                            LiveKitHeadlessSubscribe.Demand(e.Publication, video: true, audioActive: true);
+                            LiveKitHeadlessSubscribe.Demand(e.Publication, video: true, audio: true);
                             if (e.Track is RemoteVideoTrack video)
                             {
                                 var trackName = e.Publication?.Name ?? e.Track.Name ?? "";
@@ -178,7 +178,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                         };
                         room.TrackSubscribed += onTrack;
                         room.TrackPublished += (_, e) =>
-                            LiveKitHeadlessSubscribe.Demand(e.Publication, video: true, audioActive: true);
+                            LiveKitHeadlessSubscribe.Demand(e.Publication, video: true, audio: true);
                         room.Disconnected += onDisconnected;
                         room.ConnectionStateChanged += onStateChanged;
 
@@ -199,7 +199,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                         // Demand is pushed three ways: here for tracks already present, on
                         // TrackPublished for later ones, and on TrackSubscribed, so no track stays
                         // unrequested.
-                        LiveKitHeadlessSubscribe.DemandAll(room, video: true, audioActive: true);
+                        LiveKitHeadlessSubscribe.DemandAll(room, video: true, audio: true);
                         _logger.LogInformation("WebRTC source '{Id}' subscribed via {Url}", Id, url);
                         Error = null;
                         // A successful join resets the backoff, so the next outage starts again
@@ -296,7 +296,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
         // join while the server is down.
         if (!string.IsNullOrWhiteSpace(_def.RtcToken) && !string.IsNullOrWhiteSpace(_def.RtcUrl))
             return new ListenerJoinInfo(
-                _def.RtcUrl!, _def.RtcToken!, _def.RoomName ?? "", _def.Identity ?? "", "room");
+                _def.RtcUrl!, _def.RtcToken!, _def.RoomName ?? "", _def.Identity ?? "", "room", Array.Empty<string>());
         if (!_showServer.Status.Connected)
             return null;
         return await _showServer.PreviewAsync(ShowServerSourceId!, ct).ConfigureAwait(false);
