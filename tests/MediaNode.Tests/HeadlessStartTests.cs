@@ -58,14 +58,15 @@ public sealed class HeadlessStartTests
     [Fact]
     public async Task DisabledSlotsAreKeptButNotOpened()
     {
-        var (code, _, output) = await RunGraphAsync("""
+        var (code, inspect, output) = await RunGraphAsync("""
             { "sources": [ { "id": "in-0", "kind": "test-pattern", "enabled": false } ],
               "sinks": [ { "id": "out-0", "kind": "inspect" } ],
               "routes": [ { "outputId": "out-0", "videoInputId": "in-0" } ] }
             """);
         // The route points at a defined but closed source: the sink gets black without a stamp.
-        Assert.True(code is 0 or 4, output);
+        Assert.True(code == 0, output);
         Assert.Contains("sources=1", output);
-        Assert.DoesNotContain("\"frameNumber\":1", output);
+        Assert.True((bool)inspect!["hasVideo"]!);
+        Assert.Equal("", (string?)inspect["generatorId"]);
     }
 }
