@@ -50,14 +50,14 @@ public sealed class OmtSendTests
     {
         await using var engine = await EngineProcess.StartAsync();
 
-        var catalog = await engine.GetJsonAsync("/v1/catalog");
-        var omt = catalog["sinks"]!.AsArray().Single(e => (string?)e!["kind"] == "omt")!;
-        Assert.False((bool)omt["available"]!);
-        Assert.Equal("OMT runtime not found", (string?)omt["unavailableReason"]);
-
         var (status, sink) = await engine.PostJsonAsync("/v1/sinks", new { id = "out-0", kind = "omt" });
         Assert.Equal(System.Net.HttpStatusCode.OK, status);
         Assert.False((bool)sink!["isOpen"]!);
         Assert.Equal("OMT runtime not found", (string?)sink["error"]);
+
+        var catalog = await engine.GetJsonAsync("/v1/catalog");
+        var omt = catalog["sinks"]!.AsArray().Single(e => (string?)e!["kind"] == "omt")!;
+        Assert.False((bool)omt["available"]!);
+        Assert.Equal("OMT runtime not found", (string?)omt["unavailableReason"]);
     }
 }

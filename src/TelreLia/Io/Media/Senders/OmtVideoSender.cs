@@ -109,6 +109,6 @@ public sealed class OmtVideoSender : IAsyncDisposable
         _sender?.Dispose();
         _sender = null;
         _send = null;
-        _wake.Dispose();
+        // _wake is left to the collector: a SendFrame racing this teardown may still Set it.
     }
 }
