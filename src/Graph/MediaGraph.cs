@@ -523,8 +523,10 @@ public sealed partial class MediaGraph : IAsyncDisposable
         {
             sourceLive = _sources.ContainsKey(id);
             sinkLive = _sinks.ContainsKey(id);
-            src = _sourceDefs.TryGetValue(id, out var s) ? s : null;
-            snk = _sinkDefs.TryGetValue(id, out var k) ? k : null;
+            // Clones are edited, so the upsert compares them with the unchanged stored definitions
+            // (a rename restarts sinks whose name is I/O) and does not alias them.
+            src = _sourceDefs.TryGetValue(id, out var s) ? CloneSource(s) : null;
+            snk = _sinkDefs.TryGetValue(id, out var k) ? CloneSink(k) : null;
             if (src is not null)
             {
                 if (label is not null) src.Label = label;
@@ -536,10 +538,8 @@ public sealed partial class MediaGraph : IAsyncDisposable
                 if (displayName is not null) snk.DisplayName = displayName;
                 if (name is not null) snk.Name = name;
             }
-            // Clones are passed on so the upsert does not alias the stored definitions it will
-            // replace.
-            src = src is null ? null : CloneSource(src);
-            snk = snk is null ? null : CloneSink(snk);
+            if (src is not null && !sourceLive) _sourceDefs[id] = src;
+            if (snk is not null && !sinkLive) _sinkDefs[id] = snk;
         }
         // Only running slots are re-upserted; a stopped slot just keeps the edited definition.
         if (sourceLive && src is not null)
@@ -1607,7 +1607,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
         float pan,
         float tilt,
         float zoom,
-        bool latchLocal)
+        bool speed)
     {
         var src = GetSource(sourceId);
         if (src is null)
@@ -1617,8 +1617,8 @@ public sealed partial class MediaGraph : IAsyncDisposable
         if (!ptz.PtzSupported)
             return (true, false, null);
         // Both pan/tilt and zoom are always sent; it fails only if both are rejected.
-        var panOk = ptz.TryPanTilt(pan, tilt, latchLocal);
-        var zoomOk = ptz.TryZoom(zoom, latchLocal);
+        var panOk = ptz.TryPanTilt(pan, tilt, speed);
+        var zoomOk = ptz.TryZoom(zoom, speed);
         if (!panOk && !zoomOk)
             return (false, true, "PTZ command was not accepted");
         return (true, true, null);

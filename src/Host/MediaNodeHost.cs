@@ -66,7 +66,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
             return;
 
         Exception? lastBind = null;
-        var retries = Math.Max(1, _listen.BindRetries);
+        var retries = Math.Max(0, _listen.BindRetries) + 1;
         var delay = _listen.BindRetryDelay <= TimeSpan.Zero
             ? TimeSpan.FromMilliseconds(500)
             : _listen.BindRetryDelay;

@@ -224,7 +224,7 @@ public sealed class OscCommandDispatcher
         if (string.Equals(mode, "stop", StringComparison.OrdinalIgnoreCase))
         {
             // Zero on all axes halts the camera.
-            _graph.TryPtz(id, 0, 0, 0, latchLocal: true);
+            _graph.TryPtz(id, 0, 0, 0, speed: true);
             return;
         }
         if (string.Equals(mode, "nudge", StringComparison.OrdinalIgnoreCase))
@@ -235,17 +235,17 @@ public sealed class OscCommandDispatcher
         if (string.Equals(mode, "pan", StringComparison.OrdinalIgnoreCase))
         {
             // Only pan gets the sign flip; tilt and zoom pass through as received.
-            _graph.TryPtz(id, PtzPanSign * msg.GetFloat(0), 0, 0, latchLocal: true);
+            _graph.TryPtz(id, PtzPanSign * msg.GetFloat(0), 0, 0, speed: true);
             return;
         }
         if (string.Equals(mode, "tilt", StringComparison.OrdinalIgnoreCase))
         {
-            _graph.TryPtz(id, 0, msg.GetFloat(0), 0, latchLocal: true);
+            _graph.TryPtz(id, 0, msg.GetFloat(0), 0, speed: true);
             return;
         }
         if (string.Equals(mode, "zoom", StringComparison.OrdinalIgnoreCase))
         {
-            _graph.TryPtz(id, 0, 0, msg.GetFloat(0), latchLocal: true);
+            _graph.TryPtz(id, 0, 0, msg.GetFloat(0), speed: true);
             return;
         }
         // Triple form: x,y,zoom,[latchLocal]
@@ -294,7 +294,7 @@ public sealed class OscCommandDispatcher
                 return;
         }
         // The sign is applied here to the pan axis only, matching the named pan mode.
-        _graph.TryPtz(id, PtzPanSign * px, py, pz, latchLocal: true);
+        _graph.TryPtz(id, PtzPanSign * px, py, pz, speed: true);
     }
 
     private static int DelayArg(string[] rest, OscMessage msg)
