@@ -130,7 +130,6 @@ static int tcp_connect(const char* url)
 
 bool NDIlib_initialize(void) { return true; }
 void NDIlib_destroy(void) {}
-const char* NDIlib_version(void) { return "NDI stand-in 6 (loopback TCP)"; }
 
 /* ---- discovery ---- */
 
@@ -394,13 +393,6 @@ static void send_planar(sender* s, int sample_rate, int channels, int samples, c
     free(packed);
 }
 
-void NDIlib_send_send_audio_v2(NDIlib_send_instance_t p_instance, const NDIlib_audio_frame_v2_t* a)
-{
-    if (!a) return;
-    int stride = a->channel_stride_in_bytes > 0 ? a->channel_stride_in_bytes : a->no_samples * (int)sizeof(float);
-    send_planar(p_instance, a->sample_rate, a->no_channels, a->no_samples, a->p_data, stride);
-}
-
 void NDIlib_util_send_send_audio_interleaved_16s(NDIlib_send_instance_t p_instance, const NDIlib_audio_frame_interleaved_16s_t* a)
 {
     if (!a || !a->p_data || a->no_channels <= 0 || a->no_samples <= 0) return;
@@ -523,6 +515,8 @@ static void recv_drop(receiver* r)
 NDIlib_frame_type_e NDIlib_recv_capture_v2(NDIlib_recv_instance_t p_instance, NDIlib_video_frame_v2_t* v,
     NDIlib_audio_frame_v2_t* a, NDIlib_metadata_frame_t* m, uint32_t timeout_in_ms)
 {
+    /* Metadata from the source is only read for its capabilities; the engine never asks for it. */
+    (void)m;
     receiver* r = p_instance;
     if (!r) return NDIlib_frame_type_error;
     if (r->fd < 0) {
@@ -559,10 +553,6 @@ NDIlib_frame_type_e NDIlib_recv_capture_v2(NDIlib_recv_instance_t p_instance, ND
         r->meta_total++;
         /* A source announces PTZ through its capabilities metadata. */
         if (strstr(payload, "<ndi_capabilities") && strstr(payload, "ntk_ptz=\"true\"")) r->ptz = 1;
-        if (m) {
-            *m = (NDIlib_metadata_frame_t){ (int)strlen(payload), now_100ns(), payload };
-            return NDIlib_frame_type_metadata;
-        }
     }
     free(payload);
     return NDIlib_frame_type_none;
@@ -578,12 +568,6 @@ void NDIlib_recv_free_audio_v2(NDIlib_recv_instance_t p_instance, const NDIlib_a
 {
     (void)p_instance;
     if (p_audio_data) free(p_audio_data->p_data);
-}
-
-void NDIlib_recv_free_metadata(NDIlib_recv_instance_t p_instance, const NDIlib_metadata_frame_t* p_metadata)
-{
-    (void)p_instance;
-    if (p_metadata) free(p_metadata->p_data);
 }
 
 void NDIlib_recv_get_performance(NDIlib_recv_instance_t p_instance, NDIlib_recv_performance_t* p_total, NDIlib_recv_performance_t* p_dropped)

@@ -73,7 +73,6 @@ typedef struct { int video_frames, audio_frames, metadata_frames; } NDIlib_recv_
 
 NDI_STUB_API bool NDIlib_initialize(void);
 NDI_STUB_API void NDIlib_destroy(void);
-NDI_STUB_API const char* NDIlib_version(void);
 
 NDI_STUB_API NDIlib_find_instance_t NDIlib_find_create_v2(const NDIlib_find_create_t* p_create_settings);
 NDI_STUB_API void NDIlib_find_destroy(NDIlib_find_instance_t p_instance);
@@ -86,7 +85,6 @@ NDI_STUB_API NDIlib_frame_type_e NDIlib_recv_capture_v2(NDIlib_recv_instance_t p
     NDIlib_audio_frame_v2_t* p_audio_data, NDIlib_metadata_frame_t* p_metadata, uint32_t timeout_in_ms);
 NDI_STUB_API void NDIlib_recv_free_video_v2(NDIlib_recv_instance_t p_instance, const NDIlib_video_frame_v2_t* p_video_data);
 NDI_STUB_API void NDIlib_recv_free_audio_v2(NDIlib_recv_instance_t p_instance, const NDIlib_audio_frame_v2_t* p_audio_data);
-NDI_STUB_API void NDIlib_recv_free_metadata(NDIlib_recv_instance_t p_instance, const NDIlib_metadata_frame_t* p_metadata);
 NDI_STUB_API void NDIlib_recv_get_performance(NDIlib_recv_instance_t p_instance, NDIlib_recv_performance_t* p_total, NDIlib_recv_performance_t* p_dropped);
 NDI_STUB_API void NDIlib_recv_get_queue(NDIlib_recv_instance_t p_instance, NDIlib_recv_queue_t* p_total);
 NDI_STUB_API int NDIlib_recv_get_no_connections(NDIlib_recv_instance_t p_instance);
@@ -99,7 +97,6 @@ NDI_STUB_API bool NDIlib_recv_ptz_zoom_speed(NDIlib_recv_instance_t p_instance, 
 NDI_STUB_API NDIlib_send_instance_t NDIlib_send_create(const NDIlib_send_create_t* p_create_settings);
 NDI_STUB_API void NDIlib_send_destroy(NDIlib_send_instance_t p_instance);
 NDI_STUB_API void NDIlib_send_send_video_v2(NDIlib_send_instance_t p_instance, const NDIlib_video_frame_v2_t* p_video_data);
-NDI_STUB_API void NDIlib_send_send_audio_v2(NDIlib_send_instance_t p_instance, const NDIlib_audio_frame_v2_t* p_audio_data);
 NDI_STUB_API void NDIlib_util_send_send_audio_interleaved_16s(NDIlib_send_instance_t p_instance, const NDIlib_audio_frame_interleaved_16s_t* p_audio_data);
 NDI_STUB_API NDIlib_frame_type_e NDIlib_send_capture(NDIlib_send_instance_t p_instance, NDIlib_metadata_frame_t* p_metadata, uint32_t timeout_in_ms);
 NDI_STUB_API void NDIlib_send_free_metadata(NDIlib_send_instance_t p_instance, const NDIlib_metadata_frame_t* p_metadata);

@@ -70,7 +70,7 @@ public sealed unsafe class NdiDiscovery : IDisposable
     }
 
     /// <summary>
-    /// The full NDI name for <paramref name="name"/>: an exact match, else the one source named
+    /// The full NDI name for <paramref name="name"/>: an exact match, else the first source named
     /// "HOST (name)"; null when none is seen within <paramref name="wait"/>.
     /// </summary>
     internal string? Resolve(string name, TimeSpan wait)

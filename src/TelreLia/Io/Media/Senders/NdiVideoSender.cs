@@ -155,7 +155,7 @@ public sealed unsafe class NdiVideoSender : IAsyncDisposable
             _send = 0;
         }
 
-        _wake.Dispose();
+        // The wake event is left to the finalizer: a tick may still be inside SendFrame.
         return ValueTask.CompletedTask;
     }
 }
