@@ -4,4 +4,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build MediaNode.sln
+# The stand-in sound card (stubs/alsa): PortAudio lists it as "medianode_file".
+export ALSA_CONFIG_PATH="$PWD/stubs/alsa/asound.conf"
 exec unshare -rn sh -c 'ip link set lo up && ip link set lo multicast on && ip route add 224.0.0.0/4 dev lo && exec dotnet test MediaNode.sln --no-build "$@"' isolated "$@"

@@ -31,6 +31,8 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
     private IPEndPoint? _destination;
     private ushort _sequence;
     private uint _rtpTimestamp;
+    private float[] _tail = Array.Empty<float>();
+    private int _tailChannels;
 
     public Aes67SendSink(SinkDefinition def, ILogger? logger = null)
     {
@@ -71,7 +73,9 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
             }
             _udp = new UdpClient(AddressFamily.InterNetwork);
             _udp.MulticastLoopback = true; // a listener on the same host hears the stream.
-            _udp.Ttl = 4;                  // beyond the host/rack.
+            // Multicast TTL (IP_MULTICAST_TTL), so the stream reaches beyond the host/rack; Ttl would
+            // set only the unicast one.
+            _udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
             _destination = new IPEndPoint(group, _port);
             IsOpen = true;
             Error = null;
@@ -94,7 +98,6 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
 
         // Chop the bus into fixed ~1 ms packets and send them back-to-back — a CONTINUOUS stream
         // with NO idle gap between packets.
-        var samples = frame.Interleaved;
         // The packet size follows the frame's own channel count, not the configured _channels.
         var chans = Math.Max(1, frame.Channels);
         // At 48 kHz this gives 48 frames per packet, at 44.1 kHz it rounds 44.1 to 44; the floor
@@ -105,10 +108,17 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
         // than one thread.
         lock (_gate)
         {
-            // Only whole packets are sent; a tail shorter than one packet is dropped rather than
-            // carried into the next frame.
-            for (var off = 0; off + samplesPerPacket <= samples.Length; off += samplesPerPacket)
+            // Only whole packets are sent; a tail shorter than one packet is carried into the next
+            // frame, so the stream stays continuous with its RTP timestamps. A tail of another
+            // channel layout cannot join this frame and is dropped.
+            var samples = frame.Interleaved;
+            if (_tail.Length > 0 && _tailChannels == chans)
+                samples = [.. _tail, .. frame.Interleaved];
+            var off = 0;
+            for (; off + samplesPerPacket <= samples.Length; off += samplesPerPacket)
                 SendPacket(samples.AsSpan(off, samplesPerPacket), framesPerPacket);
+            _tail = samples[off..];
+            _tailChannels = chans;
         }
     }
 

@@ -146,8 +146,9 @@ public sealed class LocalAudioSink : IMediaSink
         lock (_gate)
         {
             // Each packet replaces any samples still unplayed instead of queuing after them;
-            // whatever the callback has not consumed yet is dropped.
-            _pending = frame.Interleaved;
+            // whatever the callback has not consumed yet is dropped. The callback reads the
+            // stream's channel count, so the frame's channels are mapped onto it first.
+            _pending = MapChannels(frame.Interleaved, frame.Channels, _streamChannels);
             _pendingOffset = 0;
         }
     }
@@ -216,6 +217,29 @@ public sealed class LocalAudioSink : IMediaSink
         }
 
         return PortAudioSharp.StreamCallbackResult.Continue;
+    }
+
+    /// <summary>
+    /// Re-interleaves <paramref name="src"/> from <paramref name="srcChannels"/> to
+    /// <paramref name="dstChannels"/>: channel c takes source channel c, a mono source feeds every
+    /// channel, and channels the source lacks stay silent (extra source channels are dropped).
+    /// </summary>
+    internal static float[] MapChannels(float[] src, int srcChannels, int dstChannels)
+    {
+        if (srcChannels <= 0 || dstChannels <= 0 || srcChannels == dstChannels)
+            return src;
+        int frames = src.Length / srcChannels;
+        var dst = new float[frames * dstChannels];
+        for (int f = 0; f < frames; f++)
+        {
+            for (int c = 0; c < dstChannels; c++)
+            {
+                if (srcChannels == 1 || c < srcChannels)
+                    dst[f * dstChannels + c] = src[f * srcChannels + (srcChannels == 1 ? 0 : c)];
+            }
+        }
+
+        return dst;
     }
 
     private static int FindOutputDevice(string name)

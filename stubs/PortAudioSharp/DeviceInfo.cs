@@ -1,5 +1,5 @@
 // Stand-in for the PortAudioSharp binding, which no registry serves: only the members the engine
-// calls. Declarations only for now; issue 7 makes them call libportaudio.so.2 through P/Invoke.
+// calls, calling the system PortAudio (libportaudio.so.2) through P/Invoke.
 
 namespace PortAudioSharp;
 

@@ -1,5 +1,5 @@
 // Stand-in for the PortAudioSharp binding, which no registry serves: only the members the engine
-// calls. Declarations only for now; issue 7 makes them call libportaudio.so.2 through P/Invoke.
+// calls, calling the system PortAudio (libportaudio.so.2) through P/Invoke.
 
 namespace PortAudioSharp;
 
@@ -29,7 +29,10 @@ public enum StreamCallbackFlags : uint
 {
 }
 
-/// <summary>Timing passed to a stream callback by reference. The engine reads none of it.</summary>
+/// <summary>Timing passed to a stream callback by reference (PaStreamCallbackTimeInfo). The engine reads none of it.</summary>
 public struct StreamCallbackTimeInfo
 {
+    public double inputBufferAdcTime;
+    public double currentTime;
+    public double outputBufferDacTime;
 }

@@ -1,5 +1,7 @@
 // Stand-in for the PortAudioSharp binding, which no registry serves: only the members the engine
-// calls. Declarations only for now; issue 7 makes them call libportaudio.so.2 through P/Invoke.
+// calls, calling the system PortAudio (libportaudio.so.2) through P/Invoke.
+
+using System.Runtime.InteropServices;
 
 namespace PortAudioSharp;
 
@@ -9,23 +11,40 @@ namespace PortAudioSharp;
 /// </summary>
 public static class PortAudio
 {
-    private const string Pending = "The PortAudio binding is not written yet (issue 7)";
-
     /// <summary>Starts a PortAudio session; throws when the library is missing or fails.</summary>
-    public static void Initialize() => throw new NotSupportedException(Pending);
+    public static void Initialize()
+    {
+        Native.EnsureResolver();
+        Native.Check(Native.Pa_Initialize(), "Pa_Initialize");
+    }
 
     /// <summary>Ends one PortAudio session; throws on error.</summary>
-    public static void Terminate() => throw new NotSupportedException(Pending);
+    public static void Terminate() => Native.Check(Native.Pa_Terminate(), "Pa_Terminate");
 
     /// <summary>Number of devices; negative on error.</summary>
-    public static int DeviceCount => throw new NotSupportedException(Pending);
+    public static int DeviceCount => Native.Pa_GetDeviceCount();
 
     /// <summary>Index of the default input device; -1 when there is none.</summary>
-    public static int DefaultInputDevice => throw new NotSupportedException(Pending);
+    public static int DefaultInputDevice => Native.Pa_GetDefaultInputDevice();
 
     /// <summary>Index of the default output device; -1 when there is none.</summary>
-    public static int DefaultOutputDevice => throw new NotSupportedException(Pending);
+    public static int DefaultOutputDevice => Native.Pa_GetDefaultOutputDevice();
 
     /// <summary>Describes the device at <paramref name="device"/>; throws for an invalid index.</summary>
-    public static DeviceInfo GetDeviceInfo(int device) => throw new NotSupportedException(Pending);
+    public static DeviceInfo GetDeviceInfo(int device)
+    {
+        var ptr = Native.Pa_GetDeviceInfo(device);
+        if (ptr == IntPtr.Zero)
+            throw new ArgumentOutOfRangeException(nameof(device), device, "No PortAudio device has this index");
+        var raw = Marshal.PtrToStructure<Native.PaDeviceInfo>(ptr);
+        return new DeviceInfo
+        {
+            name = Marshal.PtrToStringUTF8(raw.name) ?? "",
+            maxInputChannels = raw.maxInputChannels,
+            maxOutputChannels = raw.maxOutputChannels,
+            defaultLowInputLatency = raw.defaultLowInputLatency,
+            defaultLowOutputLatency = raw.defaultLowOutputLatency,
+            defaultSampleRate = raw.defaultSampleRate,
+        };
+    }
 }
