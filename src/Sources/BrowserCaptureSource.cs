@@ -26,7 +26,7 @@ public sealed class BrowserCaptureSource : IMediaSource
         var k = (def.Kind ?? "").Trim().ToLowerInvariant();
         Kind = SourceKinds.IsBrowserCapture(k) ? k : "browser";
         Label = string.IsNullOrWhiteSpace(def.Label) ? def.Id : def.Label;
-        RingPath = def.RingPath ?? "";
+        RingPath = existingRing?.Path ?? def.RingPath ?? "";
 
         // A ring passed in belongs to the caller, so it is used as is and never disposed here.
         if (existingRing is not null)
