@@ -42,8 +42,8 @@ public sealed class FfmpegReceiveSource : IMediaSource
     public string Url { get; private set; }
 
     /// <summary>
-    /// Audio and video flags come from frames already received, not from the stream's declared
-    /// contents.
+    /// Audio and video flags come from frames received in the current session, not from the
+    /// stream's declared contents; each session starts with none.
     /// </summary>
     public bool HasVideo
     {
@@ -165,7 +165,8 @@ public sealed class FfmpegReceiveSource : IMediaSource
             return null; // listen is in url query
         if (url.StartsWith("rtmp", StringComparison.OrdinalIgnoreCase))
             return "-listen 1";
-        // Timeout is in microseconds: 10000000 is 10 s to wait for a publisher.
+        // -timeout is ffmpeg's socket I/O timeout in microseconds, not a wait for the publisher: that
+        // wait (-listen_timeout) is unbounded by default.
         if (url.StartsWith("rtsp", StringComparison.OrdinalIgnoreCase))
             return "-rtsp_flags listen -timeout 10000000";
         return null;
@@ -273,6 +274,13 @@ public sealed class FfmpegReceiveSource : IMediaSource
     private async Task StartIngestAsync(CancellationToken ct)
     {
         await DisposeIngestAsync().ConfigureAwait(false);
+        // A new session starts without the last one's frames, so the first-frame deadline applies
+        // again and a dropped stream does not keep serving its frozen frame.
+        lock (_gate)
+        {
+            _video = null;
+            _audio = null;
+        }
 
         var listenArgs = ListenArgs(Url, _def.Listen);
         var w = Math.Max(160, _def.Width);
