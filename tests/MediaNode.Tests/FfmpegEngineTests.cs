@@ -54,6 +54,14 @@ public sealed class FfmpegEngineTests
         await PublishBarsAsync(e, "srt", url, listen: true);
         await WaitForMediaAsync(e);
         Assert.Null(await SlotErrorAsync(e, "sources", "rx"));
+
+        // When the publisher goes away the next session starts empty: no frozen frame is kept.
+        await e.Http.DeleteAsync("/v1/slots/tx");
+        await e.WaitUntilAsync(async () =>
+        {
+            var rx = (await e.GetJsonAsync("/v1/status"))["sources"]!.AsArray().Single(x => (string?)x!["id"] == "rx")!;
+            return !(bool)rx["hasVideo"]! && (string?)rx["error"] is { Length: > 0 };
+        }, MediaWait, "rx to drop its last frame");
     }
 
     [Fact]
