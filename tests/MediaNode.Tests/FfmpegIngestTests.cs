@@ -84,4 +84,14 @@ public sealed class FfmpegIngestTests
         Assert.Empty(a);
         Assert.Contains("matches no streams", fault);
     }
+
+    [Fact]
+    public void StreamUrl_replaces_the_srt_mode_and_maps_credentials_per_scheme()
+    {
+        var once = StreamUrl.WithSrtMode("srt://127.0.0.1:9000?latency=200", "caller");
+        Assert.Equal("srt://127.0.0.1:9000?latency=200&mode=listener", StreamUrl.WithSrtMode(once, "listener"));
+        Assert.Equal("rtmp://u%40x:p%3As@127.0.0.1/live/x", StreamUrl.WithCredentials("rtmp://127.0.0.1/live/x", "u@x", "p:s"));
+        Assert.Equal("srt://127.0.0.1:9000?streamid=cam&passphrase=0123456789", StreamUrl.WithCredentials("srt://127.0.0.1:9000", "cam", "0123456789"));
+        Assert.Equal("rtsp://127.0.0.1/x", StreamUrl.WithCredentials("rtsp://127.0.0.1/x", "", null));
+    }
 }
