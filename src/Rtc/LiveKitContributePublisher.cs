@@ -113,8 +113,12 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
                     .ConnectAsync(url, token, new RoomOptions { AutoSubscribe = false, Dynacast = true })
                     .WaitAsync(TimeSpan.FromSeconds(8), ct)
                     .ConfigureAwait(false);
-                // _room is set only after a successful join, so it stays null if every URL fails;
-                // the null check after the loop relies on this.
+                // A placeholder frame goes out right after joining so viewers see a picture before
+                // real frames arrive; it also creates and publishes the video tracks at the output
+                // dimensions. It publishes through the joined room, which is not yet _room.
+                await PublishHoldFrameAsync(room, ct).ConfigureAwait(false);
+                // _room is set only after a successful join and hold-frame publish, so it stays
+                // null if every URL fails; the null check after the loop relies on this.
                 _room = room;
                 // Marking the latch connected before subscribing lets later drop events be judged
                 // against this join.
@@ -124,16 +128,17 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
                 room.ConnectionStateChanged += OnConnectionStateChanged;
                 last = null;
                 _logger.LogInformation("Contribute publisher joined {Url} keyed={Keyed}", url, keyed);
-                // A placeholder frame goes out right after joining so viewers see a picture before
-                // real frames arrive; it also creates and publishes the video tracks at the output
-                // dimensions.
-                await PublishHoldFrameAsync(ct).ConfigureAwait(false);
                 break;
             }
             catch (Exception ex)
             {
                 last = ex;
                 _logger.LogDebug(ex, "Contribute connect failed at {Url}", url);
+                // Tracks made for a room that failed are dropped, so the next URL publishes its own.
+                _fillSource?.Dispose();
+                _maskSource?.Dispose();
+                _fillSource = _maskSource = null;
+                _fillTrack = _maskTrack = null;
                 try
                 {
                     // Each failed attempt disconnects its own Room so a half-open room does not
@@ -206,7 +211,7 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         }
     }
 
-    private async Task PublishHoldFrameAsync(CancellationToken ct)
+    private async Task PublishHoldFrameAsync(Room? room, CancellationToken ct)
     {
         // The hold frame is bgra8 at output dims; keyed mode splits it into
         // separate fill/mask tracks.
@@ -221,8 +226,8 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
             WebRtcAlpha.SplitFillAndMask(frame, w, h, out byte[] fill, out byte[] mask);
             // Both tracks are created here at output dims; later frames at other dims are dropped
             // by the size checks in the pumps.
-            await EnsureFillAsync(w, h, ct).ConfigureAwait(false);
-            await EnsureMaskAsync(w, h, ct).ConfigureAwait(false);
+            await EnsureFillAsync(w, h, ct, room).ConfigureAwait(false);
+            await EnsureMaskAsync(w, h, ct, room).ConfigureAwait(false);
             if (_fillSource != null)
             {
                 Capture(fill, w, h, ts, _fillSource);
@@ -235,7 +240,7 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         }
         else
         {
-            await EnsureFillAsync(w, h, ct).ConfigureAwait(false);
+            await EnsureFillAsync(w, h, ct, room).ConfigureAwait(false);
             if (_fillSource != null)
             {
                 Capture(frame, w, h, ts, _fillSource);
@@ -254,7 +259,7 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
             // after which the loop ends and is not restarted.
             while (!ct.IsCancellationRequested && Volatile.Read(ref _programFill) == 0)
             {
-                await PublishHoldFrameAsync(ct).ConfigureAwait(false);
+                await PublishHoldFrameAsync(_room, ct).ConfigureAwait(false);
                 await Task.Delay(100, ct).ConfigureAwait(false);
             }
         }
@@ -398,8 +403,9 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
     /// <summary>
     /// Idempotent: the first call fixes the fill track size for the life of the session.
     /// </summary>
-    private async Task EnsureFillAsync(int width, int height, CancellationToken ct)
+    private async Task EnsureFillAsync(int width, int height, CancellationToken ct, Room? room = null)
     {
+        room ??= _room;
         if (_fillSource != null)
         {
             return;
@@ -412,9 +418,9 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         _fillHeight = height;
         _fillSource = new VideoSource(width, height);
         _fillTrack = _fillSource.CreateTrack("video");
-        if (_room?.LocalParticipant != null)
+        if (room?.LocalParticipant != null)
         {
-            await _room.LocalParticipant
+            await room.LocalParticipant
                 .PublishTrackAsync(_fillTrack, VideoPublishOptions(width, height), ct)
                 .ConfigureAwait(false);
         }
@@ -427,8 +433,9 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
             _video.Fps);
     }
 
-    private async Task EnsureMaskAsync(int width, int height, CancellationToken ct)
+    private async Task EnsureMaskAsync(int width, int height, CancellationToken ct, Room? room = null)
     {
+        room ??= _room;
         if (_maskSource != null)
         {
             return;
@@ -439,9 +446,9 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         _maskHeight = height;
         _maskSource = new VideoSource(width, height);
         _maskTrack = _maskSource.CreateTrack("mask");
-        if (_room?.LocalParticipant != null)
+        if (room?.LocalParticipant != null)
         {
-            await _room.LocalParticipant
+            await room.LocalParticipant
                 .PublishTrackAsync(_maskTrack, MaskPublishOptions(width, height), ct)
                 .ConfigureAwait(false);
         }

@@ -921,6 +921,7 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
         if (!el.TryGetProperty(name, out var v) || v.ValueKind != JsonValueKind.Array)
             return null;
         return v.EnumerateArray()
+            .Where(x => x.ValueKind == JsonValueKind.String)
             .Select(x => x.GetString())
             .Where(s => !string.IsNullOrWhiteSpace(s))
             .Select(s => s!)

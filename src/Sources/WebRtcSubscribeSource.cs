@@ -102,7 +102,8 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
         {
             try
             {
-                if (!_showServer.Status.Connected)
+                // A source whose definition carries its own URL and token joins without the server.
+                if (!_showServer.Status.Connected && !HasDirectJoin)
                 {
                     Error = _showServer.Status.Reconnecting
                         ? "Reconnecting…"
@@ -290,11 +291,13 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
         }
     }
 
+    private bool HasDirectJoin => !string.IsNullOrWhiteSpace(_def.RtcToken) && !string.IsNullOrWhiteSpace(_def.RtcUrl);
+
     private async Task<ListenerJoinInfo?> ResolveJoinAsync(CancellationToken ct)
     {
         // A token and URL given in the definition bypass the server preview, so such a source can
         // join while the server is down.
-        if (!string.IsNullOrWhiteSpace(_def.RtcToken) && !string.IsNullOrWhiteSpace(_def.RtcUrl))
+        if (HasDirectJoin)
             return new ListenerJoinInfo(
                 _def.RtcUrl!, _def.RtcToken!, _def.RoomName ?? "", _def.Identity ?? "", "room", Array.Empty<string>());
         if (!_showServer.Status.Connected)

@@ -1,5 +1,6 @@
 // Stand-in for the LiveKit .NET SDK (namespace LiveKit.Rtc.Internal): the FFI client and handle
-// that LiveKitHeadlessSubscribe reaches for. There is no native FFI behind this stand-in.
+// that LiveKitHeadlessSubscribe reaches for. There is no native FFI behind this stand-in, so
+// requests are accepted and do nothing.
 using System.Runtime.InteropServices;
 using LiveKit.Proto;
 
@@ -16,7 +17,7 @@ public sealed class FfiClient
     public static FfiClient Instance { get; } = new();
 
     public FfiResponse SendRequest(FfiRequest request)
-        => throw new NotSupportedException("LiveKit FFI requests are not implemented yet (issue 11)");
+        => new(); // no native FFI here: media flows to every subscriber anyway
 }
 
 /// <summary>Handle to an object owned by the FFI; its id is the raw handle value.</summary>

@@ -6,7 +6,10 @@ namespace TelreLia.Core.Intercom;
 /// </summary>
 public static class IntercomSourceShare
 {
+    /// <summary>Identity prefix of an intercom participant that shares a source back into a room.</summary>
+    public const string LoopPrefix = "intercom-share:";
+
     /// <summary>Whether <paramref name="identity"/> is such a loop participant.</summary>
     public static bool IsLoopIdentity(string? identity)
-        => throw new NotSupportedException("Intercom loop identities are not implemented yet (issue 11)");
+        => identity is not null && identity.TrimStart().StartsWith(LoopPrefix, StringComparison.OrdinalIgnoreCase);
 }

@@ -16,9 +16,22 @@ public static class InteractiveCaptureUrlBuilder
 
     /// <summary>The absolute capture URL of <paramref name="dto"/> under <paramref name="baseUrl"/>.</summary>
     public static string FromDto(string baseUrl, InteractiveDisplayDto dto)
-        => throw new NotSupportedException("Interactive capture URLs are not implemented yet (issue 11)");
+    {
+        ArgumentNullException.ThrowIfNull(dto);
+        // The display's own URL wins, then its path, then the server's default display path.
+        var target = !string.IsNullOrWhiteSpace(dto.Url) ? dto.Url!.Trim()
+            : !string.IsNullOrWhiteSpace(dto.Path) ? dto.Path!.Trim()
+            : DisplayPath(dto.SystemId, dto.DisplayId);
+        var url = Uri.TryCreate(target, UriKind.Absolute, out var abs) && (abs.Scheme == Uri.UriSchemeHttp || abs.Scheme == Uri.UriSchemeHttps)
+            ? target
+            : (baseUrl ?? "").TrimEnd('/') + "/" + target.TrimStart('/');
+        // A key is only appended when the interactive asks for one and the URL does not carry it.
+        if (dto.KeyRequired && !string.IsNullOrWhiteSpace(dto.Key) && !url.Contains("key=", StringComparison.Ordinal))
+            url += (url.Contains('?') ? "&" : "?") + "key=" + Uri.EscapeDataString(dto.Key!);
+        return url;
+    }
 
     /// <summary>The server path of a display when the show server gives none.</summary>
     public static string DisplayPath(string systemId, string displayId)
-        => throw new NotSupportedException("Interactive capture URLs are not implemented yet (issue 11)");
+        => $"/interactives/{Uri.EscapeDataString(systemId ?? "")}/displays/{Uri.EscapeDataString(displayId ?? "")}";
 }
