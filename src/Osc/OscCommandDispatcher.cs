@@ -104,10 +104,11 @@ public sealed class OscCommandDispatcher
         var url = msg.GetString(0);
         // A connect with no URL is dropped without calling ShowServer.
         if (string.IsNullOrWhiteSpace(url)) return;
-        // Node id and token are optional trailing arguments; absent ones are passed as null.
+        // Node id and token are optional trailing arguments; absent ones are passed as null. The
+        // request has no node-id slot, and the token goes in as the token, not as a password.
         var nodeId = msg.Arguments.Count > 1 ? msg.GetString(1) : null;
         var token = msg.Arguments.Count > 2 ? msg.GetString(2) : null;
-        await _graph.ShowServer.ConnectAsync(new ShowServerConnectRequest(url, nodeId, token), ct)
+        await _graph.ShowServer.ConnectAsync(new ShowServerConnectRequest(url, Token: token), ct)
             .ConfigureAwait(false);
     }
 

@@ -8,6 +8,7 @@ using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using TelreLia.Core.Intercom;
 using TelreLia.Io.Media;
+using TelreLia.MediaNode.Osc;
 using TelreLia.MediaNode.Protocol;
 using Xunit;
 
@@ -232,6 +233,23 @@ public sealed class WebRtcShowServerTests
         Assert.Equal("/show/quiz/main", (string?)item["displays"]![0]!["path"]);
     }
 
+    [Fact]
+    public async Task OscConnectUsesTheTrailingToken()
+    {
+        await using var ss = await ShowServerProcess.StartAsync();
+        int oscPort;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            oscPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        await using var engine = await EngineProcess.StartAsync(new[] { "--osc", "--osc-port", oscPort.ToString() });
+        await ss.GetAsync("/api/v1/webrtc/sources");
+
+        using var udp = new UdpClient();
+        udp.Connect(IPAddress.Loopback, oscPort);
+        await udp.SendAsync(new OscMessage("/medianode/connect", ss.BaseUrl, "node-7", ss.Token!).ToBytes());
+        await engine.WaitUntilAsync(async () => (bool)(await engine.GetJsonAsync("/v1/showserver"))["connected"]!,
+            TimeSpan.FromSeconds(10), "an OSC connect with the token");
+    }
+
     private static async Task<EngineProcess> ConnectedEngineAsync(ShowServerProcess ss)
     {
         var engine = await EngineProcess.StartAsync();
@@ -266,7 +284,7 @@ public sealed class WebRtcShowServerTests
         public const string RtcUrl = "ws://127.0.0.1:7880";
         private readonly Process _process;
         private readonly HttpClient _http;
-        private string? _token;
+        public string? Token { get; private set; }
 
         private ShowServerProcess(Process process, int port)
         {
@@ -306,11 +324,11 @@ public sealed class WebRtcShowServerTests
         /// <summary>Reads a route of the stand-in directly, logging in first.</summary>
         public async Task<JsonNode> GetAsync(string path)
         {
-            if (_token is null)
+            if (Token is null)
             {
                 using var login = await _http.PostAsJsonAsync("/api/v1/auth/login", new { username = User, password = Pass });
-                _token = (string)JsonNode.Parse(await login.Content.ReadAsStringAsync())!["token"]!;
-                _http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                Token = (string)JsonNode.Parse(await login.Content.ReadAsStringAsync())!["token"]!;
+                _http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
             }
             return JsonNode.Parse(await _http.GetStringAsync(path))!;
         }
