@@ -234,6 +234,34 @@ public sealed class WebRtcShowServerTests
     }
 
     [Fact]
+    public async Task NonStringRtcUrlEntriesAreDroppedNotThrown()
+    {
+        var port = EngineProcess.FreeTcpPort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var body = ctx.Request.Url!.AbsolutePath.EndsWith("/sessions", StringComparison.Ordinal)
+                    ? """{"sessionId":"s1","rtcUrl":"ws://x","rtcToken":"t","directRtcUrls":[7,"ws://a",null,{},""]}"""
+                    : "[]";
+                var bytes = Encoding.UTF8.GetBytes(body);
+                ctx.Response.ContentType = "application/json";
+                await ctx.Response.OutputStream.WriteAsync(bytes);
+                ctx.Response.Close();
+            }
+        });
+        await using var session = new TelreLia.MediaNode.ShowServer.ShowServerSession();
+        var status = await session.ConnectAsync(new($"http://127.0.0.1:{port}", Token: "t"));
+        Assert.True(status.Connected, status.Error);
+        var join = await session.StartContributeAsync(new("N", "id-1", false));
+        Assert.Equal(new[] { "ws://a" }, join.DirectRtcUrls);
+    }
+
+    [Fact]
     public async Task OscConnectUsesTheTrailingToken()
     {
         await using var ss = await ShowServerProcess.StartAsync();
