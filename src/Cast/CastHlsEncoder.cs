@@ -53,13 +53,16 @@ public sealed class CastHlsEncoder : IAsyncDisposable
         var inputs = new List<string>();
         if (videoPort is { } vp)
         {
-            sb.Append("-f rawvideo -pix_fmt bgra -s ").Append(width).Append('x').Append(height);
+            // A tiny probe: ffmpeg opens the inputs one after the other, and with the default probe
+            // size it would wait for ~5 MB of video before connecting to the audio socket, while
+            // the feeder blocks writing video.
+            sb.Append("-probesize 32 -analyzeduration 0 -f rawvideo -pix_fmt bgra -s ").Append(width).Append('x').Append(height);
             sb.Append(" -r ").Append(fps).Append(" -i tcp://127.0.0.1:").Append(vp).Append(' ');
             inputs.Add("0:v");
         }
         if (audioPort is { } ap)
         {
-            sb.Append("-f s16le -ar 48000 -ac 2 -i tcp://127.0.0.1:").Append(ap).Append(' ');
+            sb.Append("-probesize 32 -analyzeduration 0 -f s16le -ar 48000 -ac 2 -i tcp://127.0.0.1:").Append(ap).Append(' ');
             // ffmpeg numbers inputs in the order they appear, so audio is input 0 when there is no
             // video and input 1 otherwise.
             var idx = videoPort is null ? 0 : 1;
@@ -95,9 +98,9 @@ public sealed class CastHlsEncoder : IAsyncDisposable
     public async Task StartAsync(CancellationToken ct = default)
     {
         Directory.CreateDirectory(_dir);
-        // The linked source lets StopAsync cancel the stderr reader and the pending audio accept
-        // without cancelling the caller's token.
-        _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // The encoder's own source lets StopAsync cancel the stderr reader and the pending audio
+        // accept; it is not linked to the caller's token, which may end with an HTTP request.
+        _cts = new CancellationTokenSource();
 
         TcpListener? videoListener = null;
         TcpListener? audioListener = null;
@@ -149,7 +152,7 @@ public sealed class CastHlsEncoder : IAsyncDisposable
         {
             if (videoListener is not null)
             {
-                using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+                using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, ct);
                 acceptCts.CancelAfter(TimeSpan.FromSeconds(8));
                 // Only the video accept is awaited, bounded to 8 seconds; a timeout or
                 // cancellation lands in the catch below, which stops the encoder and reports the

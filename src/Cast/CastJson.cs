@@ -42,15 +42,15 @@ public static class CastJson
         JsonSerializer.Serialize(new { type = "STOP", requestId }, Options);
 
     /// <summary>
-    /// live selects streamType LIVE, otherwise BUFFERED. Playback starts at time 0 with autoplay
-    /// on.
+    /// live selects streamType LIVE, otherwise BUFFERED. Playback starts at time 0, with autoplay
+    /// on unless the caller turns it off.
     /// </summary>
-    public static string Load(int requestId, string contentId, string contentType, bool live) =>
+    public static string Load(int requestId, string contentId, string contentType, bool live, bool autoplay = true) =>
         JsonSerializer.Serialize(new
         {
             type = "LOAD",
             requestId,
-            autoplay = true,
+            autoplay,
             currentTime = 0,
             media = new
             {

@@ -24,8 +24,13 @@ public static class CastLan
         return null;
     }
 
+    /// <summary>Names the address to advertise instead of the first LAN address, e.g. 127.0.0.1 for tests.</summary>
+    public const string HostEnv = "EVLAVEL_CAST_HOST";
+
     public static string AdvertisedHost()
     {
+        if (Environment.GetEnvironmentVariable(HostEnv) is { Length: > 0 } configured)
+            return configured.Trim();
         var lan = FirstUnicastIpv4();
         return lan ?? System.Net.IPAddress.Loopback.ToString();
     }

@@ -23,6 +23,9 @@ public sealed class CastSendSink : IMediaSink
     private CastV2Client? _client;
     private AirPlaySidecar? _sidecar;
     private string? _hlsDir;
+    // The pump and the LOAD task live as long as the sink: the token passed to OpenAsync may be a
+    // request's, which ends as soon as the request returns.
+    private CancellationTokenSource? _life;
 
     public CastSendSink(SinkDefinition def, CastBinaryProvider provider, string? ffmpegPath, ILogger? logger = null)
     {
@@ -106,7 +109,9 @@ public sealed class CastSendSink : IMediaSink
 
             // The pump starts before the HTTP server so the encoder is already getting frames, and
             // can write its first segments, before any device asks for the playlist.
-            _ = Task.Run(() => KeepalivePumpAsync(ct), ct);
+            _life = new CancellationTokenSource();
+            CancellationToken life = _life.Token;
+            _ = Task.Run(() => KeepalivePumpAsync(life), life);
 
             _http = new CastHttpServer();
             await _http.StartAsync(_hlsDir, ct).ConfigureAwait(false);
@@ -119,7 +124,7 @@ public sealed class CastSendSink : IMediaSink
 
             // LOAD runs in the background so OpenAsync returns without waiting up to 12 s for the
             // playlist; a later failure shows up only in Error, and IsOpen stays true.
-            _ = Task.Run(() => LoadWhenReadyAsync(target, ct), ct);
+            _ = Task.Run(() => LoadWhenReadyAsync(target, life), life);
         }
         catch (Exception ex)
         {
@@ -176,27 +181,21 @@ public sealed class CastSendSink : IMediaSink
     private async Task<bool> TryLoadV2Async(
         CastDevice target, string url, string contentType, CancellationToken ct)
     {
+        var client = new CastV2Client(_logger);
         try
         {
-            var client = new CastV2Client(_logger);
             // Port zero or negative means the standard Cast port 8009.
             await client.ConnectAsync(target.Host, target.Port <= 0 ? 8009 : target.Port, ct)
                 .ConfigureAwait(false);
             await client.LoadAsync(url, contentType, autoplay: true, ct).ConfigureAwait(false);
-            // The client is kept only after a successful LOAD, so _client is null on the failure
-            // path unless an earlier call set it.
+            // The client is kept only after a successful LOAD; a failed one is disposed below.
             _client = client;
             return true;
         }
         catch (Exception ex)
         {
             _logger.LogDebug(ex, "In-process CASTV2 LOAD failed; will try sidecar if present");
-            if (_client is not null)
-            {
-                await _client.DisposeAsync().ConfigureAwait(false);
-                _client = null;
-            }
-
+            await client.DisposeAsync().ConfigureAwait(false);
             return false;
         }
     }
@@ -304,6 +303,9 @@ public sealed class CastSendSink : IMediaSink
 
     private async Task TeardownAsync()
     {
+        _life?.Cancel();
+        _life?.Dispose();
+        _life = null;
         if (_client is not null)
         {
             await _client.DisposeAsync().ConfigureAwait(false);
