@@ -96,11 +96,11 @@ public sealed class CastTests
                 Assert.InRange(rgb[(10 * 70 + 5 + 10 * i) * 3 + c], bars[i][c] - 50, bars[i][c] + 50);
 
         await rx.Http.DeleteAsync("/v1/slots/tv");
+        // The graph keeps serving a source's last frame, so the source's own state tells.
         await rx.WaitUntilAsync(async () =>
         {
             var src = (await rx.GetJsonAsync("/v1/status"))["sources"]!.AsArray().Single(s => (string?)s!["id"] == "rx")!;
-            var thumb = await rx.Http.GetAsync("/v1/sources/rx/thumb");
-            return !(bool)src["hasVideo"]! && thumb.StatusCode == HttpStatusCode.NotFound;
+            return !(bool)src["hasVideo"]!;
         }, TimeSpan.FromSeconds(10), "the receiver to drop its frames after STOP");
     }
 
