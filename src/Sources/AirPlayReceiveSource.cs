@@ -347,16 +347,23 @@ public sealed class AirPlayReceiveSource : IMediaSource
         const int frameBytes = 44100 * 2 * 2 / 10; // 100 ms
         var buffer = new byte[frameBytes];
         var decode = new float[frameBytes / 2];
+        // Bytes of an incomplete stereo frame (4 bytes) left at the end of a read; they are moved
+        // to the front and completed by the next read, so samples stay aligned.
+        var carry = 0;
 
         try
         {
             while (!ct.IsCancellationRequested)
             {
-                var read = await stream.ReadAsync(buffer, ct).ConfigureAwait(false);
+                var read = await stream.ReadAsync(buffer.AsMemory(carry), ct).ConfigureAwait(false);
                 // A read of zero means shairport-sync closed its stdout, which ends the audio
                 // loop.
                 if (read <= 0) break;
-                var frames = AirPlayPcm.DecodeS16LeAsFloats(buffer.AsSpan(0, read), decode);
+                var total = carry + read;
+                var whole = total - total % 4;
+                var frames = AirPlayPcm.DecodeS16LeAsFloats(buffer.AsSpan(0, whole), decode);
+                carry = total - whole;
+                buffer.AsSpan(whole, carry).CopyTo(buffer);
                 if (frames > 0)
                     PublishResampled(decode.AsSpan(0, frames));
             }

@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace TelreLia.Io.Audio.Aes67;
 
 /// <summary>
@@ -26,6 +28,34 @@ public static class RtpPacket
         out ushort sequence,
         out uint timestamp,
         out uint ssrc,
-        out int payloadOffset) =>
-        throw new NotSupportedException(Pending);
+        out int payloadOffset)
+    {
+        payloadType = 0;
+        sequence = 0;
+        timestamp = 0;
+        ssrc = 0;
+        payloadOffset = 0;
+        if (packet.Length < 12 || packet[0] >> 6 != 2)
+            return false;
+
+        payloadType = (byte)(packet[1] & 0x7F);
+        sequence = BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(2, 2));
+        timestamp = BinaryPrimitives.ReadUInt32BigEndian(packet.Slice(4, 4));
+        ssrc = BinaryPrimitives.ReadUInt32BigEndian(packet.Slice(8, 4));
+        var offset = 12 + 4 * (packet[0] & 0x0F);
+        if ((packet[0] & 0x10) != 0)
+        {
+            // The extension header is 4 bytes (profile, length in 32-bit words) plus its words.
+            if (packet.Length < offset + 4)
+                return false;
+            offset += 4 + 4 * BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(offset + 2, 2));
+        }
+
+        // With P set, the last byte counts the padding bytes at the end, which are not payload.
+        var end = (packet[0] & 0x20) != 0 ? packet.Length - packet[^1] : packet.Length;
+        if (offset > end)
+            return false;
+        payloadOffset = offset;
+        return true;
+    }
 }

@@ -1,0 +1,155 @@
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Grpc.Net.Client;
+using MediaNode.Tests.Support;
+using TelreLia.Io.Audio.Aes67;
+using TelreLia.MediaNode.AirPlay;
+using TelreLia.MediaNode.Graph;
+using TelreLia.MediaNode.Protocol;
+using TelreLia.MediaNode.Sources;
+using Xunit;
+
+namespace MediaNode.Tests;
+
+/// <summary>
+/// AirPlay send, receive and discovery through the engine, with the sidecar stand-ins of
+/// stubs/airplay found through EVLAVEL_AIRPLAY_DIR. The test command runs these in an isolated
+/// network namespace, so their mDNS stays on loopback.
+/// </summary>
+public sealed class AirPlayTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    /// <summary>A folder holding links to only the named stand-ins, for EVLAVEL_AIRPLAY_DIR.</summary>
+    private static Dictionary<string, string> StandIns(params string[] names)
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "MediaNode.sln")))
+            root = root.Parent ?? throw new InvalidOperationException("repository root not found");
+        var dir = EngineProcess.NewTempDir("airplay");
+        foreach (var name in names)
+            File.CreateSymbolicLink(Path.Combine(dir, name), Path.Combine(root.FullName, "stubs", "airplay", name));
+        return new() { [AirPlayBinaryProvider.AirPlayDirEnv] = dir };
+    }
+
+    private static async Task<JsonNode?> FindDeviceAsync(EngineProcess engine, string name)
+    {
+        var list = await engine.GetJsonAsync("/v1/airplay/devices?waitMs=1500");
+        return list["devices"]!.AsArray().FirstOrDefault(d => (string?)d!["name"] == name);
+    }
+
+    private static async Task<double> PeakAsync(EngineProcess engine, string sinkId) =>
+        (double)(await engine.GetJsonAsync($"/v1/inspect/{sinkId}"))["audioPeak"]!;
+
+    [Fact]
+    public async Task ShairportReceiver_IsDiscovered_AndLoopsToneBackAtItsLevel()
+    {
+        await using var engine = await EngineProcess.StartAsync(env: StandIns("shairport-sync", "raop_play"));
+        var byAddr = $"Kitchen {Guid.NewGuid():N}"[..16];
+        var byName = $"Den {Guid.NewGuid():N}"[..12];
+        foreach (var (id, name) in new[] { ("rx-a", byAddr), ("rx-b", byName) })
+        {
+            var (_, src) = await engine.PostJsonAsync("/v1/sources", new { id, kind = "airplay", name });
+            Assert.True((bool)src!["isOpen"]!, src.ToJsonString());
+        }
+
+        JsonNode? device = null;
+        await engine.WaitUntilAsync(async () => (device = await FindDeviceAsync(engine, byAddr)) is not null
+                                                && await FindDeviceAsync(engine, byName) is not null, Wait, "both receivers listed");
+        Assert.Equal("127.0.0.1", (string?)device!["host"]);
+        Assert.Equal("raop", (string?)device["service"]);
+        var port = (int)device["port"]!;
+        Assert.True(port > 0);
+
+        using var grpc = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
+        {
+            HttpHandler = new SocketsHttpHandler
+            {
+                ConnectCallback = async (_, ct) =>
+                {
+                    var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+                    await socket.ConnectAsync(new UnixDomainSocketEndPoint(engine.UnixSocket), ct);
+                    return new NetworkStream(socket, ownsSocket: true);
+                },
+            },
+        });
+        var listed = await new MediaNodeControl.MediaNodeControlClient(grpc)
+            .ListAirPlayDevicesAsync(new ListAirPlayDevicesRequest { WaitMs = 1500 });
+        Assert.True(listed.Available);
+        Assert.Contains(listed.Devices, d => d.Name == byAddr && d.Host == "127.0.0.1" && d.Port == port && d.Service == "raop");
+
+        await engine.PostJsonAsync("/v1/sources", new { id = "tone", kind = "test-tone" });
+        foreach (var (sink, target, rx) in new[] { ("tx-a", $"127.0.0.1:{port}", "rx-a"), ("tx-b", byName, "rx-b") })
+        {
+            var (_, opened) = await engine.PostJsonAsync("/v1/sinks", new { id = sink, kind = "airplay", deviceName = target });
+            Assert.True((bool)opened!["isOpen"]!, opened.ToJsonString());
+            await engine.PostJsonAsync("/v1/routes", new { outputId = sink, audioInputId = "tone" });
+            await engine.PostJsonAsync("/v1/sinks", new { id = "in-" + rx, kind = "inspect" });
+            await engine.PostJsonAsync("/v1/routes", new { outputId = "in-" + rx, audioInputId = rx });
+        }
+
+        // The tone's amplitude is 0.25; it crosses 48→44.1 kHz, s16, and 44.1→48 kHz on the way.
+        foreach (var rx in new[] { "in-rx-a", "in-rx-b" })
+            await engine.WaitUntilAsync(async () => await PeakAsync(engine, rx) is > 0.22 and < 0.28, Wait, $"tone at {rx}");
+    }
+
+    [Fact]
+    public async Task WithoutSender_SinkReportsMissing_AndCatalogShowsBothDirections()
+    {
+        await using var engine = await EngineProcess.StartAsync(env: StandIns("shairport-sync"));
+        var (_, sink) = await engine.PostJsonAsync("/v1/sinks", new { id = "tx", kind = "airplay", deviceName = "127.0.0.1:5000" });
+        Assert.False((bool)sink!["isOpen"]!);
+        Assert.Equal(AirPlayBinaryProvider.SendMissingMessage(), (string?)sink["error"]);
+
+        var catalog = await engine.GetJsonAsync("/v1/catalog");
+        JsonNode Entry(string side) => catalog[side]!.AsArray().Single(e => (string?)e!["kind"] == "airplay")!;
+        Assert.True((bool)Entry("sources")["available"]!);
+        Assert.Equal("AirPlay (audio)", (string?)Entry("sources")["label"]);
+        Assert.False((bool)Entry("sinks")["available"]!);
+        Assert.Equal(AirPlayBinaryProvider.SendMissingMessage(), (string?)Entry("sinks")["unavailableReason"]);
+    }
+
+    [Fact]
+    public async Task ShairportStdout_ReadsEndingMidSample_StayAligned()
+    {
+        // A receiver that writes constant stereo frames (L=+0.125, R=-0.125) in 4n+1-byte pieces,
+        // so nearly every pipe read ends inside a sample.
+        var dataDir = EngineProcess.NewTempDir("airplay-data");
+        var exe = Path.Combine(dataDir, "airplay", "shairport-sync");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        await File.WriteAllTextAsync(exe, """
+            #!/usr/bin/python3
+            import sys, time
+            data, at = bytes([0, 0x10, 0, 0xF0]) * 200, 0
+            while True:
+                sys.stdout.buffer.write(data[at:at + 401]); sys.stdout.buffer.flush(); time.sleep(0.005)
+                at = (at + 401) % 4
+            """);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        await using var source = new AirPlayReceiveSource(new SourceDefinition { Id = "rx", Kind = "airplay" },
+            new AirPlayBinaryProvider(dataDir), null);
+        await source.OpenAsync();
+        Assert.True(source.IsOpen, source.Error);
+        await Task.Delay(1500);
+        Assert.True(source.TryGetAudio(out var frame));
+        for (var i = 0; i < frame!.Interleaved.Length; i++)
+            Assert.Equal(i % 2 == 0 ? 0.125f : -0.125f, frame.Interleaved[i], 0.001f);
+    }
+
+    [Fact]
+    public void RtpHeader_PayloadSkipsCsrcsAndExtension_AndNeedsVersion2()
+    {
+        // V=2, X=1, CC=2, PT=96: 12-byte header, two CSRCs, a one-word extension, then the payload.
+        var packet = new byte[12 + 8 + 8 + 4];
+        packet[0] = 0x80 | 0x10 | 2;
+        packet[1] = 96;
+        packet[23] = 1; // extension length in 32-bit words
+        Assert.True(RtpPacket.TryParseHeader(packet, out var pt, out _, out _, out _, out var offset));
+        Assert.Equal(96, pt);
+        Assert.Equal(28, offset);
+
+        packet[0] = 0x40;
+        Assert.False(RtpPacket.TryParseHeader(packet, out _, out _, out _, out _, out _));
+    }
+}
