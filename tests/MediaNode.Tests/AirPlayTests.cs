@@ -94,6 +94,37 @@ public sealed class AirPlayTests
     }
 
     [Fact]
+    public async Task UxPlayReceiver_YieldsTheMirroredImageAndTone()
+    {
+        await using var engine = await EngineProcess.StartAsync(env: StandIns("uxplay"));
+        var name = $"Screen {Guid.NewGuid():N}"[..15];
+        var (_, src) = await engine.PostJsonAsync("/v1/sources", new { id = "rx", kind = "airplay", name, width = 320, height = 180 });
+        Assert.True((bool)src!["isOpen"]!, src.ToJsonString());
+        await engine.PostJsonAsync("/v1/sinks", new { id = "out", kind = "inspect" });
+        await engine.PostJsonAsync("/v1/routes", new { outputId = "out", videoInputId = "rx", audioInputId = "rx" });
+
+        JsonNode? device = null;
+        await engine.WaitUntilAsync(async () => (device = await FindDeviceAsync(engine, name)) is not null, Wait, "receiver listed");
+        Assert.Equal("airplay", (string?)device!["service"]);
+        // The stand-in's tone is ffmpeg's sine at its default amplitude of 1/8, spread from mono to
+        // stereo at -3 dB: about 0.088.
+        await engine.WaitUntilAsync(async () => (bool)(await engine.GetJsonAsync("/v1/inspect/out"))["hasVideo"]!
+                                                && await PeakAsync(engine, "out") is > 0.08 and < 0.1, Wait, "video and tone");
+
+        // The test image is colour bars and gradients: its grey levels spread widely, unlike a
+        // blank or garbled frame.
+        var png = Path.Combine(engine.DataDir, "thumb.png");
+        await File.WriteAllBytesAsync(png, await engine.Http.GetByteArrayAsync("/v1/sources/rx/thumb?format=png"));
+        var psi = new System.Diagnostics.ProcessStartInfo("ffmpeg", ["-v", "error", "-i", png, "-f", "rawvideo", "-pix_fmt", "gray", "-"])
+        { RedirectStandardOutput = true };
+        using var ffmpeg = System.Diagnostics.Process.Start(psi)!;
+        var gray = new MemoryStream();
+        await ffmpeg.StandardOutput.BaseStream.CopyToAsync(gray);
+        await ffmpeg.WaitForExitAsync();
+        Assert.True(gray.ToArray().Distinct().Count() > 64, "thumbnail shows no image");
+    }
+
+    [Fact]
     public async Task WithoutSender_SinkReportsMissing_AndCatalogShowsBothDirections()
     {
         await using var engine = await EngineProcess.StartAsync(env: StandIns("shairport-sync"));
