@@ -64,8 +64,7 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
         {
             // Only IPv4 addresses whose first octet is 224 to 239 pass; anything else leaves the
             // sink closed with Error set.
-            if (!IPAddress.TryParse(_group, out var group) || group.AddressFamily != AddressFamily.InterNetwork
-                || group.GetAddressBytes()[0] is < 224 or > 239)
+            if (!TryParseGroup(_group, out var group))
             {
                 Error = $"'{_group}' is not a valid IPv4 multicast group";
                 IsOpen = false;
@@ -88,6 +87,11 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
         }
         return Task.CompletedTask;
     }
+
+    /// <summary>The group rule that the AES67 source shares: IPv4, first octet 224 to 239.</summary>
+    internal static bool TryParseGroup(string? text, out IPAddress group) =>
+        IPAddress.TryParse(text, out group!) && group.AddressFamily == AddressFamily.InterNetwork
+        && group.GetAddressBytes()[0] is >= 224 and <= 239;
 
     public void SubmitVideo(VideoFrame frame) => LastVideo = frame;
 

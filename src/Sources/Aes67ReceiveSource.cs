@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using TelreLia.Io.Audio.Aes67;
 using TelreLia.MediaNode.Graph;
+using TelreLia.MediaNode.Sinks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -64,8 +65,7 @@ public sealed class Aes67ReceiveSource : IMediaSource
         try
         {
             // The sink's rule: only IPv4 addresses whose first octet is 224 to 239.
-            if (!IPAddress.TryParse(_group, out var group) || group.AddressFamily != AddressFamily.InterNetwork
-                || group.GetAddressBytes()[0] is < 224 or > 239)
+            if (!Aes67SendSink.TryParseGroup(_group, out var group))
             {
                 Error = $"'{_group}' is not a valid IPv4 multicast group";
                 IsOpen = false;
