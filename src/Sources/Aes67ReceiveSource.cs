@@ -171,12 +171,18 @@ public sealed class Aes67ReceiveSource : IMediaSource
     private async Task ReceiveLoopAsync(Socket socket, CancellationToken ct)
     {
         var buffer = new byte[2048];
+        var anySender = new IPEndPoint(IPAddress.Any, 0);
         while (!ct.IsCancellationRequested)
         {
             int n;
             try
             {
-                n = await socket.ReceiveAsync(buffer, SocketFlags.None, ct).ConfigureAwait(false);
+                // The port is often shared (5004): a socket bound to it also gets the datagrams of
+                // every other group joined on this host, so only those sent to our group are taken.
+                var r = await socket.ReceiveMessageFromAsync(buffer, SocketFlags.None, anySender, ct).ConfigureAwait(false);
+                if (!r.PacketInformation.Address.Equals(_groupAddress))
+                    continue;
+                n = r.ReceivedBytes;
             }
             catch (OperationCanceledException)
             {

@@ -23,10 +23,14 @@ public sealed class Aes67Tests
 
     private static string Group() => $"239.255.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}";
 
+    /// <summary>
+    /// Two tones go to two groups on one port; each source, echoed to a port of its own, carries
+    /// only its own group's tone.
+    /// </summary>
     [Fact]
-    public async Task ToneThroughSinkAndSource_ReachesInspect_ListsOneStream_AndRejectsUnicastGroup()
+    public async Task ToneThroughSinkAndSource_ReachesInspect_EachSourceKeepsItsOwnGroup_ListsOneStream_AndRejectsUnicastGroup()
     {
-        var (group, port) = (Group(), FreeUdpPort());
+        var (group, other, port, echoA, echoB) = (Group(), Group(), FreeUdpPort(), FreeUdpPort(), FreeUdpPort());
         await using var engine = await EngineProcess.StartAsync();
         await engine.PostJsonAsync("/v1/graph", new
         {
@@ -35,17 +39,25 @@ public sealed class Aes67Tests
                 new { id = "in-0", kind = "test-tone" },
                 new { id = "in-1", kind = "aes67", multicastAddress = group, port },
                 new { id = "in-2", kind = "aes67", multicastAddress = "127.0.0.1", port },
+                new { id = "in-3", kind = "test-tone", frequencyHz = 440 },
+                new { id = "in-4", kind = "aes67", multicastAddress = other, port },
             },
             sinks = new object[]
             {
                 new { id = "out-0", kind = "aes67", multicastAddress = group, port },
                 new { id = "out-1", kind = "inspect" },
                 new { id = "out-2", kind = "aes67", multicastAddress = "127.0.0.1", port },
+                new { id = "out-3", kind = "aes67", multicastAddress = other, port },
+                new { id = "out-4", kind = "aes67", multicastAddress = group, port = echoA },
+                new { id = "out-5", kind = "aes67", multicastAddress = other, port = echoB },
             },
             routes = new[]
             {
                 new { outputId = "out-0", audioInputId = "in-0" },
                 new { outputId = "out-1", audioInputId = "in-1" },
+                new { outputId = "out-3", audioInputId = "in-3" },
+                new { outputId = "out-4", audioInputId = "in-1" },
+                new { outputId = "out-5", audioInputId = "in-4" },
             },
         });
 
@@ -65,6 +77,28 @@ public sealed class Aes67Tests
         var status = await engine.GetJsonAsync("/v1/status");
         Assert.Contains("multicast", status["sources"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "in-2")!["error"]!.GetValue<string>());
         Assert.Contains("multicast", status["sinks"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "out-2")!["error"]!.GetValue<string>());
+
+        Assert.InRange(await EchoedToneHzAsync(group, echoA), 900, 1100);
+        Assert.InRange(await EchoedToneHzAsync(other, echoB), 396, 484);
+    }
+
+    /// <summary>Half the zero crossings per second of half a second of an echoed stream's left channel.</summary>
+    private static async Task<double> EchoedToneHzAsync(string group, int port)
+    {
+        await using var echo = new Aes67ReceiveSource(new SourceDefinition { Id = "echo", Kind = "aes67", MulticastAddress = group, Port = port });
+        await echo.OpenAsync();
+        var left = new List<float>();
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (left.Count < 24000 && DateTime.UtcNow < deadline)
+        {
+            if (echo.TryGetAudio(out var got))
+                left.AddRange(got!.Interleaved.Where((_, i) => i % got.Channels == 0));
+            await Task.Delay(10);
+        }
+
+        Assert.True(left.Count >= 24000, $"only {left.Count} frames echoed from {group}:{port}");
+        var crossings = Enumerable.Range(1, left.Count - 1).Count(i => left[i - 1] < 0 != left[i] < 0);
+        return crossings / 2.0 / (left.Count / 48000.0);
     }
 
     /// <summary>
