@@ -41,6 +41,34 @@ public sealed class FfmpegEngineTests
         await WaitForMediaAsync(e);
     }
 
+    /// <summary>Removing a file sink lets ffmpeg finish the file, so it holds both streams for about the time published.</summary>
+    [Fact]
+    public async Task Removed_file_sinks_leave_whole_mp4_and_mkv_files()
+    {
+        await using var e = await EngineProcess.StartAsync();
+        var (mp4, mkv) = (Path.Combine(e.DataDir, "out.mp4"), Path.Combine(e.DataDir, "out.mkv"));
+        await PublishBarsAsync(e, "ffmpeg", mp4, listen: false);
+        await AddAsync(e, "sinks", new { id = "tx2", kind = "ffmpeg", url = mkv, width = 320, height = 180, fps = 30, channels = 2 });
+        await AddAsync(e, "routes", new { outputId = "tx2", videoInputId = "bars", audioInputId = "tone" });
+        var published = Stopwatch.StartNew();
+        await Task.Delay(3000);
+        await Task.WhenAll(e.Http.DeleteAsync("/v1/slots/tx"), e.Http.DeleteAsync("/v1/slots/tx2"));
+
+        foreach (var file in new[] { mp4, mkv })
+        {
+            var psi = new ProcessStartInfo("/usr/bin/ffprobe") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var a in new[] { "-v", "error", "-show_entries", "stream=codec_type:format=duration", "-of", "default=nw=1", file })
+                psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
+            var lines = (await p.StandardOutput.ReadToEndAsync()).Split('\n', StringSplitOptions.TrimEntries);
+            await p.WaitForExitAsync();
+            Assert.Contains("codec_type=video", lines);
+            Assert.Contains("codec_type=audio", lines);
+            var duration = double.Parse(lines.Single(l => l.StartsWith("duration=")).Split('=')[1], System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(duration, 2.5, published.Elapsed.TotalSeconds);
+        }
+    }
+
     [Fact]
     public async Task Unanswered_url_leaves_an_error_and_the_source_retries_until_a_publisher_listens()
     {

@@ -119,9 +119,14 @@ public sealed class FfmpegRawPublish : IAsyncDisposable
     {
         _videoConnected = false;
         _audioConnected = false;
-        try { _life.Cancel(); } catch { }
         _video.Writer.TryComplete();
         _audio.Writer.TryComplete();
+        // A file gets its trailer (moov atom, cues) only when ffmpeg reads end of input and exits
+        // on its own: the feeders drain and close their sockets, and ffmpeg gets a few seconds.
+        // Network publishing is killed at once.
+        if (_process is not null && (!_url.Contains("://", StringComparison.Ordinal) || _url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)))
+            await Task.WhenAny(_process.Exited, Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
+        try { _life.Cancel(); } catch { }
         if (_process is not null)
             await _process.KillAsync().ConfigureAwait(false);
     }
