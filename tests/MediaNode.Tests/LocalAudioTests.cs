@@ -82,10 +82,15 @@ public sealed class LocalAudioTests
         await engine.WaitUntilAsync(() =>
         {
             samples = ReadFloats(file);
-            return Task.FromResult(samples.Count(s => s != 0f) >= 24_000); // half a second of tone
-        }, Wait, "the tone in the playback file");
+            var first = Array.FindIndex(samples, s => s != 0f);
+            return Task.FromResult(first >= 0 && samples.Length - first >= 144_000);
+        }, Wait, "three seconds of playback from the first tone");
 
+        // A card pulls a period at a time, so each tick's block plays right after the previous one:
+        // from the first tone sample on, the file is mostly tone, not bursts padded with silence.
+        var played = samples.AsSpan(Array.FindIndex(samples, s => s != 0f));
         var tone = samples.Where(s => s != 0f).ToArray();
+        Assert.True(tone.Length > 0.4 * played.Length, $"tone fills only {tone.Length} of {played.Length} frames");
         Assert.InRange(tone.Max(MathF.Abs), 0.24f, 0.26f);
         var rising = 0;
         for (var i = 1; i < tone.Length; i++)
