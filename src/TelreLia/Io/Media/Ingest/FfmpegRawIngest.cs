@@ -159,11 +159,7 @@ public sealed class FfmpegRawIngest : IAsyncDisposable
         if ((extraInputArgs ?? "").Contains("sdp", StringComparison.OrdinalIgnoreCase) ||
             input.EndsWith(".sdp", StringComparison.OrdinalIgnoreCase))
             return false;
-        var colon = input.IndexOf("://", StringComparison.Ordinal);
-        if (colon < 0)
-            return true;
-        var scheme = input[..colon].ToLowerInvariant();
-        return scheme is "http" or "https" or "file";
+        return StreamUrl.Scheme(input) is "" or "http" or "https" or "file";
     }
 
     private async Task ReadVideoAsync(Stream stdout)

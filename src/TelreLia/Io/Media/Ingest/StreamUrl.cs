@@ -3,6 +3,13 @@ namespace TelreLia.Io.Media.Ingest;
 /// <summary>Rewrites stream URLs before they go to ffmpeg: SRT mode and credentials.</summary>
 public static class StreamUrl
 {
+    /// <summary>The lower-case scheme before <c>://</c>, or "" for a path with none.</summary>
+    public static string Scheme(string url)
+    {
+        var colon = url.IndexOf("://", StringComparison.Ordinal);
+        return colon < 0 ? "" : url[..colon].Trim().ToLowerInvariant();
+    }
+
     /// <summary>True for an <c>srt://</c> URL.</summary>
     public static bool IsSrt(string url) => url.TrimStart().StartsWith("srt://", StringComparison.OrdinalIgnoreCase);
 

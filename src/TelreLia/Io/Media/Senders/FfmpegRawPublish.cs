@@ -3,6 +3,7 @@ using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelreLia.Io.Media;
+using TelreLia.Io.Media.Ingest;
 
 namespace TelreLia.Io.Media.Senders;
 
@@ -124,7 +125,7 @@ public sealed class FfmpegRawPublish : IAsyncDisposable
         // A file gets its trailer (moov atom, cues) only when ffmpeg reads end of input and exits
         // on its own: the feeders drain and close their sockets, and ffmpeg gets a few seconds.
         // Network publishing is killed at once.
-        if (_process is not null && (!_url.Contains("://", StringComparison.Ordinal) || _url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)))
+        if (_process is not null && StreamUrl.Scheme(_url) is "" or "file")
             await Task.WhenAny(_process.Exited, Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(false);
         try { _life.Cancel(); } catch { }
         if (_process is not null)
@@ -156,9 +157,7 @@ public sealed class FfmpegRawPublish : IAsyncDisposable
     /// <summary>The muxer from the URL scheme alone: flv for RTMP, MPEG-TS for SRT/UDP, RTSP over TCP.</summary>
     internal static string[] MuxerArgs(string url)
     {
-        var colon = url.IndexOf("://", StringComparison.Ordinal);
-        var scheme = colon < 0 ? "" : url[..colon].Trim().ToLowerInvariant();
-        return scheme switch
+        return StreamUrl.Scheme(url) switch
         {
             "rtmp" or "rtmps" => ["-f", "flv"],
             "srt" or "udp" => ["-f", "mpegts"],
