@@ -19,7 +19,6 @@ namespace TelreLia.MediaNode.Cast;
 /// </summary>
 public sealed class CastReceiverHost : IAsyncDisposable
 {
-    private const string Receiver = "receiver-0";
     private const string NsDeviceAuth = "urn:x-cast:com.google.cast.tp.deviceauth";
 
     private readonly string _friendlyName;
