@@ -1,6 +1,4 @@
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using TelreLia.Io.Audio.Aes67;
 using TelreLia.MediaNode.AirPlay;
@@ -61,18 +59,7 @@ public sealed class AirPlayTests
         var port = (int)device["port"]!;
         Assert.True(port > 0);
 
-        using var grpc = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
-        {
-            HttpHandler = new SocketsHttpHandler
-            {
-                ConnectCallback = async (_, ct) =>
-                {
-                    var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                    await socket.ConnectAsync(new UnixDomainSocketEndPoint(engine.UnixSocket), ct);
-                    return new NetworkStream(socket, ownsSocket: true);
-                },
-            },
-        });
+        using var grpc = engine.OpenGrpcChannel();
         var listed = await new MediaNodeControl.MediaNodeControlClient(grpc)
             .ListAirPlayDevicesAsync(new ListAirPlayDevicesRequest { WaitMs = 1500 });
         Assert.True(listed.Available);

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
-using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using TelreLia.MediaNode.Cast;
 using TelreLia.MediaNode.Protocol;
@@ -60,18 +58,7 @@ public sealed class CastTests
         var (host, port) = await FindAsync(tx, name);
         Assert.Equal("127.0.0.1", host);
         Assert.True(port > 0);
-        using var channel = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
-        {
-            HttpHandler = new SocketsHttpHandler
-            {
-                ConnectCallback = async (_, ct) =>
-                {
-                    var s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                    await s.ConnectAsync(new UnixDomainSocketEndPoint(tx.UnixSocket), ct);
-                    return new NetworkStream(s, ownsSocket: true);
-                },
-            },
-        });
+        using var channel = tx.OpenGrpcChannel();
         var grpc = await new MediaNodeControl.MediaNodeControlClient(channel).ListCastDevicesAsync(new ListCastDevicesRequest { WaitMs = 1500 });
         Assert.Contains(grpc.Devices, d => d.Name == name && d.Host == host && d.Port == port);
 

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -151,18 +150,7 @@ public sealed class ControlPlaneTests
     public async Task GrpcOverTheUnixSocketAnswers()
     {
         await using var e = await EngineProcess.StartAsync();
-        using var channel = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
-        {
-            HttpHandler = new SocketsHttpHandler
-            {
-                ConnectCallback = async (_, ct) =>
-                {
-                    var s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                    await s.ConnectAsync(new UnixDomainSocketEndPoint(e.UnixSocket), ct);
-                    return new NetworkStream(s, ownsSocket: true);
-                },
-            },
-        });
+        using var channel = e.OpenGrpcChannel();
         var c = new MediaNodeControl.MediaNodeControlClient(channel);
 
         var bad = await c.ApplyGraphAsync(new GraphConfig { Sources = { new SourceConfig { Id = "in-0", Kind = "no-such-kind" } } });

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using TelreLia.Io.Media.Senders;
 using TelreLia.MediaNode.Osc;
@@ -64,18 +63,7 @@ public sealed class NdiTests
         Assert.True((bool)found["available"]!, found.ToJsonString());
         var full = (string?)found["sources"]!.AsArray().Single()!["name"];
         Assert.EndsWith("(Cam A)", full);
-        using (var channel = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
-        {
-            HttpHandler = new SocketsHttpHandler
-            {
-                ConnectCallback = async (_, ct) =>
-                {
-                    var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                    await socket.ConnectAsync(new UnixDomainSocketEndPoint(e.UnixSocket), ct);
-                    return new NetworkStream(socket, ownsSocket: true);
-                },
-            },
-        }))
+        using (var channel = e.OpenGrpcChannel())
         {
             var list = await new MediaNodeControl.MediaNodeControlClient(channel)
                 .ListNdiSourcesAsync(new ListNdiSourcesRequest { WaitMs = 2000 });

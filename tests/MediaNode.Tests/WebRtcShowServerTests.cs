@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using TelreLia.Core.Intercom;
 using TelreLia.Io.Media;
@@ -188,18 +187,7 @@ public sealed class WebRtcShowServerTests
     {
         await using var ss = await ShowServerProcess.StartAsync();
         await using var engine = await EngineProcess.StartAsync();
-        using var channel = GrpcChannel.ForAddress("http://localhost", new GrpcChannelOptions
-        {
-            HttpHandler = new SocketsHttpHandler
-            {
-                ConnectCallback = async (_, ct) =>
-                {
-                    var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                    await socket.ConnectAsync(new UnixDomainSocketEndPoint(engine.UnixSocket), ct);
-                    return new NetworkStream(socket, ownsSocket: true);
-                },
-            },
-        });
+        using var channel = engine.OpenGrpcChannel();
         var client = new MediaNodeControl.MediaNodeControlClient(channel);
 
         var status = await client.ConnectShowServerAsync(new ShowServerConnectRequest { BaseUrl = ss.BaseUrl, Username = User, Password = Pass });
