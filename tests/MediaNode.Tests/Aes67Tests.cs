@@ -15,12 +15,6 @@ namespace MediaNode.Tests;
 /// </summary>
 public sealed class Aes67Tests
 {
-    private static int FreeUdpPort()
-    {
-        using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)u.Client.LocalEndPoint!).Port;
-    }
-
     private static string Group() => $"239.255.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}";
 
     /// <summary>
@@ -30,7 +24,7 @@ public sealed class Aes67Tests
     [Fact]
     public async Task ToneThroughSinkAndSource_ReachesInspect_EachSourceKeepsItsOwnGroup_ListsOneStream_AndRejectsUnicastGroup()
     {
-        var (group, other, port, echoA, echoB) = (Group(), Group(), FreeUdpPort(), FreeUdpPort(), FreeUdpPort());
+        var (group, other, port, echoA, echoB) = (Group(), Group(), EngineProcess.FreeUdpPort(), EngineProcess.FreeUdpPort(), EngineProcess.FreeUdpPort());
         await using var engine = await EngineProcess.StartAsync();
         await engine.PostJsonAsync("/v1/graph", new
         {
@@ -108,7 +102,7 @@ public sealed class Aes67Tests
     [Fact]
     public async Task SendAndReceive_GiveContinuousStereoTone()
     {
-        var (group, port) = (Group(), FreeUdpPort());
+        var (group, port) = (Group(), EngineProcess.FreeUdpPort());
         await using var source = new Aes67ReceiveSource(new SourceDefinition { Id = "rx", Kind = "aes67", MulticastAddress = group, Port = port });
         await using var sink = new Aes67SendSink(new SinkDefinition { Id = "tx", Kind = "aes67", MulticastAddress = group, Port = port });
         await source.OpenAsync();

@@ -184,7 +184,7 @@ public sealed class ControlPlaneTests
     public async Task OscDrivesTheGraphAndEndpointsAreAdvertised()
     {
         var dataDir = EngineProcess.NewTempDir();
-        var oscPort = FreeUdpPort();
+        var oscPort = EngineProcess.FreeUdpPort();
         // A private temp dir keeps other engines from rewriting this engine's endpoint file.
         await using var e = await EngineProcess.StartAsync(new[] { "--osc", "--osc-port", oscPort.ToString() },
             new Dictionary<string, string> { ["TMPDIR"] = dataDir }, dataDir);
@@ -222,11 +222,5 @@ public sealed class ControlPlaneTests
         await Send("/medianode/slots/out-0/stop", s => Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == false);
         await Send("/medianode/slots/out-0/start", s => Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == true);
         await Send("/medianode/slots/out-0/video-delay", s => (int?)Slot(s, "sinks", "out-0")?["videoDelayMs"] == 100, 100);
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)u.Client.LocalEndPoint!).Port;
     }
 }

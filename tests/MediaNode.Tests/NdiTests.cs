@@ -111,7 +111,7 @@ public sealed class NdiTests
         camera.BeginOutputReadLine();
         try
         {
-            var oscPort = FreeUdpPort();
+            var oscPort = EngineProcess.FreeUdpPort();
             await using var e = await EngineProcess.StartAsync(new[] { "--osc", "--osc-port", oscPort.ToString() },
                 Env(registry, ""), dataDir);
             await e.PostJsonAsync("/v1/sources", new { id = "cam", kind = "ndi", name = "PTZ Cam" });
@@ -171,11 +171,5 @@ public sealed class NdiTests
         Assert.Equal(NdiBinaryProvider.MissingMessage(), (string?)found["error"]);
         var (_, sink) = await e.PostJsonAsync("/v1/sinks", new { id = "out", kind = "ndi", name = "Cam A" });
         Assert.Equal(NdiBinaryProvider.MissingMessage(), (string?)sink!["error"]);
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)u.Client.LocalEndPoint!).Port;
     }
 }

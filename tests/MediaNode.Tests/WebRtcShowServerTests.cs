@@ -253,9 +253,7 @@ public sealed class WebRtcShowServerTests
     public async Task OscConnectUsesTheTrailingToken()
     {
         await using var ss = await ShowServerProcess.StartAsync();
-        int oscPort;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            oscPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var oscPort = EngineProcess.FreeUdpPort();
         await using var engine = await EngineProcess.StartAsync(new[] { "--osc", "--osc-port", oscPort.ToString() });
         await ss.GetAsync("/api/v1/webrtc/sources");
 
