@@ -21,12 +21,9 @@ public sealed class AirPlayTests
     /// <summary>A folder holding links to only the named stand-ins, for EVLAVEL_AIRPLAY_DIR.</summary>
     private static Dictionary<string, string> StandIns(params string[] names)
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "MediaNode.sln")))
-            root = root.Parent ?? throw new InvalidOperationException("repository root not found");
         var dir = EngineProcess.NewTempDir("airplay");
         foreach (var name in names)
-            File.CreateSymbolicLink(Path.Combine(dir, name), Path.Combine(root.FullName, "stubs", "airplay", name));
+            File.CreateSymbolicLink(Path.Combine(dir, name), EngineProcess.RepoFile("stubs", "airplay", name));
         return new() { [AirPlayBinaryProvider.AirPlayDirEnv] = dir };
     }
 

@@ -12,19 +12,7 @@ namespace MediaNode.Tests;
 /// <summary>Browser capture sources fed through a frame ring by the stand-in browser host.</summary>
 public sealed class BrowserCaptureTests
 {
-    private static string BrowserHostScript
-    {
-        get
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            {
-                var script = Path.Combine(dir.FullName, "stubs", "browser-host", "browser_host.py");
-                if (File.Exists(script))
-                    return script;
-            }
-            throw new FileNotFoundException("stubs/browser-host/browser_host.py");
-        }
-    }
+    private static string BrowserHostScript => EngineProcess.RepoFile("stubs", "browser-host", "browser_host.py");
 
     private static Process StartBrowserHost(string ringPath) =>
         Process.Start(new ProcessStartInfo("python3") { ArgumentList = { BrowserHostScript, ringPath, "http://127.0.0.1/page" } })!;

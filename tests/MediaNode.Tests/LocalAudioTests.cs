@@ -13,19 +13,6 @@ public sealed class LocalAudioTests
     private const string Device = "medianode_file";
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    /// <summary>stubs/alsa/asound.conf, found by walking up from the test binaries to the repository.</summary>
-    private static string AlsaConfig()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var path = Path.Combine(dir.FullName, "stubs", "alsa", "asound.conf");
-            if (File.Exists(path))
-                return path;
-        }
-
-        throw new FileNotFoundException("stubs/alsa/asound.conf");
-    }
-
     /// <summary>The capture file must exist for the device to have inputs; an empty one is silence.</summary>
     private static Task<EngineProcess> StartWithStandInAsync(string dir)
     {
@@ -34,7 +21,7 @@ public sealed class LocalAudioTests
             File.WriteAllBytes(capture, []);
         return EngineProcess.StartAsync(dataDir: dir, env: new Dictionary<string, string>
         {
-            ["ALSA_CONFIG_PATH"] = AlsaConfig(),
+            ["ALSA_CONFIG_PATH"] = EngineProcess.RepoFile("stubs", "alsa", "asound.conf"),
             ["MEDIANODE_ALSA_PLAYBACK"] = Path.Combine(dir, "playback.raw"),
             ["MEDIANODE_ALSA_CAPTURE"] = capture,
         });

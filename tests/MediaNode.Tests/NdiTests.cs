@@ -19,19 +19,8 @@ public sealed class NdiTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
-    private static string StubDir
-    {
-        get
-        {
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            {
-                var dir = Path.Combine(d.FullName, "stubs", "ndi", "out");
-                if (File.Exists(Path.Combine(dir, "libndi.so.6")))
-                    return dir;
-            }
-            throw new InvalidOperationException("stubs/ndi/out/libndi.so.6 is missing: run ./test.sh (or stubs/ndi/build.sh)");
-        }
-    }
+    /// <summary>The folder stubs/ndi/build.sh (run by ./test.sh) builds the stand-in runtime into.</summary>
+    private static string StubDir => Path.GetDirectoryName(EngineProcess.RepoFile("stubs", "ndi", "out", "libndi.so.6"))!;
 
     private static Dictionary<string, string> Env(string registry, string runtimeDir) => new()
     {
