@@ -69,8 +69,8 @@ public sealed class Aes67Tests
         Assert.Equal(streams.Count, streams.Distinct().Count());
 
         var status = await engine.GetJsonAsync("/v1/status");
-        Assert.Contains("multicast", status["sources"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "in-2")!["error"]!.GetValue<string>());
-        Assert.Contains("multicast", status["sinks"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "out-2")!["error"]!.GetValue<string>());
+        Assert.Contains("multicast", EngineProcess.Slot(status, "sources", "in-2")!["error"]!.GetValue<string>());
+        Assert.Contains("multicast", EngineProcess.Slot(status, "sinks", "out-2")!["error"]!.GetValue<string>());
 
         Assert.InRange(await EchoedToneHzAsync(group, echoA), 900, 1100);
         Assert.InRange(await EchoedToneHzAsync(other, echoB), 396, 484);

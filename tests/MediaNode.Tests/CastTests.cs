@@ -86,7 +86,7 @@ public sealed class CastTests
         // The graph keeps serving a source's last frame, so the source's own state tells.
         await rx.WaitUntilAsync(async () =>
         {
-            var src = (await rx.GetJsonAsync("/v1/status"))["sources"]!.AsArray().Single(s => (string?)s!["id"] == "rx")!;
+            var src = EngineProcess.Slot(await rx.GetJsonAsync("/v1/status"), "sources", "rx")!;
             return !(bool)src["hasVideo"]!;
         }, TimeSpan.FromSeconds(10), "the receiver to drop its frames after STOP");
     }
@@ -98,7 +98,7 @@ public sealed class CastTests
         await CastTestSignalAsync(tx, $"127.0.0.1:{EngineProcess.FreeTcpPort()}");
         await tx.WaitUntilAsync(async () =>
         {
-            var sink = (await tx.GetJsonAsync("/v1/status"))["sinks"]!.AsArray().Single(s => (string?)s!["id"] == "tv")!;
+            var sink = EngineProcess.Slot(await tx.GetJsonAsync("/v1/status"), "sinks", "tv")!;
             return ((string?)sink["error"])?.Contains("LOAD failed") == true;
         }, TimeSpan.FromSeconds(25), "a LOAD error on the sink");
     }

@@ -27,9 +27,6 @@ public sealed class ControlPlaneTests
         routes = new object[] { new { outputId = "out-0", videoInputId = "in-0", audioInputId = "in-1" } },
     };
 
-    private static JsonNode? Slot(JsonNode status, string list, string id) =>
-        status[list]!.AsArray().FirstOrDefault(s => (string?)s!["id"] == id);
-
     [Fact]
     public async Task HttpEditsTheGraphAndReportsIt()
     {
@@ -53,15 +50,15 @@ public sealed class ControlPlaneTests
         Assert.True((int)res["process"]!["pid"]! > 0 && (long)res["process"]!["workingSetBytes"]! > 0 && (int)res["process"]!["threadCount"]! > 0);
 
         Assert.Equal(HttpStatusCode.OK, (await e.PostJsonAsync("/v1/slots/out-1/stop", null)).Status);
-        Assert.Equal(false, (bool?)Slot(await e.GetJsonAsync("/v1/status"), "sinks", "out-1")!["isOpen"]);
+        Assert.Equal(false, (bool?)EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), "sinks", "out-1")!["isOpen"]);
         Assert.Equal(HttpStatusCode.OK, (await e.PostJsonAsync("/v1/slots/out-1/start", null)).Status);
-        Assert.Equal(true, (bool?)Slot(await e.GetJsonAsync("/v1/status"), "sinks", "out-1")!["isOpen"]);
+        Assert.Equal(true, (bool?)EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), "sinks", "out-1")!["isOpen"]);
         Assert.Equal(HttpStatusCode.NotFound, (await e.PostJsonAsync("/v1/slots/nope/start", null)).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await e.PostJsonAsync("/v1/slots/nope/stop", null)).Status);
         (await e.Http.DeleteAsync("/v1/slots/out-1")).EnsureSuccessStatusCode();
         var status = await e.GetJsonAsync("/v1/status");
-        Assert.Null(Slot(status, "sinks", "out-1"));
-        Assert.Equal(false, (bool?)Slot(status, "sources", "in-0")!["ptzSupported"]);
+        Assert.Null(EngineProcess.Slot(status, "sinks", "out-1"));
+        Assert.Equal(false, (bool?)EngineProcess.Slot(status, "sources", "in-0")!["ptzSupported"]);
     }
 
     [Fact]
@@ -211,16 +208,16 @@ public sealed class ControlPlaneTests
         JsonNode? Route(JsonNode s) => s["routes"]!.AsArray().FirstOrDefault(r => (string?)r!["outputId"] == "out-0");
 
         await Send("/medianode/layout", s => (int)s["inputSlots"]! == 4 && (int)s["outputSlots"]! == 2, 4, 2);
-        await Send("/medianode/slots/in-0/kind", s => Slot(s, "sources", "in-0")?["isOpen"]?.GetValue<bool>() == true, "test-pattern");
-        await Send("/medianode/slots/in-1/kind/test-tone", s => Slot(s, "sources", "in-1") is not null);
-        await Send("/medianode/slots/out-0/kind", s => Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == true, "inspect");
+        await Send("/medianode/slots/in-0/kind", s => EngineProcess.Slot(s, "sources", "in-0")?["isOpen"]?.GetValue<bool>() == true, "test-pattern");
+        await Send("/medianode/slots/in-1/kind/test-tone", s => EngineProcess.Slot(s, "sources", "in-1") is not null);
+        await Send("/medianode/slots/out-0/kind", s => EngineProcess.Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == true, "inspect");
         await Send("/medianode/slots/out-0/route", s => (string?)Route(s)?["videoInputId"] == "in-0", "in-0");
         await Send("/medianode/slots/out-0/audio", s => (string?)Route(s)?["audioInputId"] == "in-1", "in-1");
         await Send("/medianode/slots/out-0/video/in-1", s => (string?)Route(s)?["videoInputId"] == "in-1");
         // The live sink's label shows only when the rename replaced the running sink.
-        await Send("/medianode/slots/out-0/label", s => (string?)Slot(s, "sinks", "out-0")?["label"] == "Program", "Program");
-        await Send("/medianode/slots/out-0/stop", s => Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == false);
-        await Send("/medianode/slots/out-0/start", s => Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == true);
-        await Send("/medianode/slots/out-0/video-delay", s => (int?)Slot(s, "sinks", "out-0")?["videoDelayMs"] == 100, 100);
+        await Send("/medianode/slots/out-0/label", s => (string?)EngineProcess.Slot(s, "sinks", "out-0")?["label"] == "Program", "Program");
+        await Send("/medianode/slots/out-0/stop", s => EngineProcess.Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == false);
+        await Send("/medianode/slots/out-0/start", s => EngineProcess.Slot(s, "sinks", "out-0")?["isOpen"]?.GetValue<bool>() == true);
+        await Send("/medianode/slots/out-0/video-delay", s => (int?)EngineProcess.Slot(s, "sinks", "out-0")?["videoDelayMs"] == 100, 100);
     }
 }

@@ -87,7 +87,7 @@ public sealed class FfmpegEngineTests
         await e.Http.DeleteAsync("/v1/slots/tx");
         await e.WaitUntilAsync(async () =>
         {
-            var rx = (await e.GetJsonAsync("/v1/status"))["sources"]!.AsArray().Single(x => (string?)x!["id"] == "rx")!;
+            var rx = EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), "sources", "rx")!;
             return !(bool)rx["hasVideo"]! && (string?)rx["error"] is { Length: > 0 };
         }, MediaWait, "rx to drop its last frame");
     }
@@ -137,11 +137,8 @@ public sealed class FfmpegEngineTests
             return (bool)r["hasVideo"]! && (bool)r["hasAudio"]! && (double)r["audioPeak"]! > 0.05;
         }, MediaWait, "video and audio at the inspect sink");
 
-    private static async Task<string?> SlotErrorAsync(EngineProcess e, string list, string id)
-    {
-        var status = await e.GetJsonAsync("/v1/status");
-        return (string?)status[list]!.AsArray().Single(x => (string?)x!["id"] == id)!["error"];
-    }
+    private static async Task<string?> SlotErrorAsync(EngineProcess e, string list, string id) =>
+        (string?)EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), list, id)!["error"];
 
     /// <summary>Decodes the source's PNG thumbnail with ffmpeg and checks the eight bars along the middle row.</summary>
     private static async Task AssertBarsAsync(EngineProcess e)

@@ -147,8 +147,8 @@ public sealed class LocalAudioTests
         }, Wait, "the tone through the loopback bus");
 
         var status = await engine.GetJsonAsync("/v1/status");
-        var src = status["sources"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "in-2")!;
-        var sink = status["sinks"]!.AsArray().Single(s => s!["id"]!.GetValue<string>() == "out-2")!;
+        var src = EngineProcess.Slot(status, "sources", "in-2")!;
+        var sink = EngineProcess.Slot(status, "sinks", "out-2")!;
         Assert.Contains("no-such-device", src["error"]!.GetValue<string>());
         Assert.Contains("no-such-device", sink["error"]!.GetValue<string>());
         Assert.False(sink["isOpen"]!.GetValue<bool>());

@@ -29,9 +29,6 @@ public sealed class NdiTests
         ["NDI_RUNTIME_DIR_V5"] = "",
     };
 
-    private static JsonNode? Slot(JsonNode status, string list, string id) =>
-        status[list]!.AsArray().FirstOrDefault(s => (string?)s!["id"] == id);
-
     [Fact]
     public async Task SinkIsDiscoveredAndReceivedWithPatternToneAndRisingStats()
     {
@@ -79,7 +76,7 @@ public sealed class NdiTests
 
         // A name nobody sends reports an error on its slot instead of failing the graph.
         await e.WaitUntilAsync(async () =>
-            ((string?)Slot(await e.GetJsonAsync("/v1/status"), "sources", "lost")?["error"])?.Contains("not found") == true,
+            ((string?)EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), "sources", "lost")?["error"])?.Contains("not found") == true,
             Wait, "the unresolved source's error");
     }
 
@@ -105,7 +102,7 @@ public sealed class NdiTests
                 Env(registry, ""), dataDir);
             await e.PostJsonAsync("/v1/sources", new { id = "cam", kind = "ndi", name = "PTZ Cam" });
             await e.WaitUntilAsync(async () =>
-                Slot(await e.GetJsonAsync("/v1/status"), "sources", "cam")?["ptzSupported"]?.GetValue<bool>() == true,
+                EngineProcess.Slot(await e.GetJsonAsync("/v1/status"), "sources", "cam")?["ptzSupported"]?.GetValue<bool>() == true,
                 Wait, "ptzSupported");
 
             async Task Printed(string text) => await e.WaitUntilAsync(() =>
