@@ -47,10 +47,11 @@ public sealed class FfmpegEngineTests
     {
         await using var e = await EngineProcess.StartAsync();
         var (mp4, mkv) = (Path.Combine(e.DataDir, "out.mp4"), Path.Combine(e.DataDir, "out.mkv"));
+        // Timed from before the first sink opens: the mp4 is fed while the mkv sink is being added.
+        var published = Stopwatch.StartNew();
         await PublishBarsAsync(e, "ffmpeg", mp4, listen: false);
         await AddAsync(e, "sinks", new { id = "tx2", kind = "ffmpeg", url = mkv, width = 320, height = 180, fps = 30, channels = 2 });
         await AddAsync(e, "routes", new { outputId = "tx2", videoInputId = "bars", audioInputId = "tone" });
-        var published = Stopwatch.StartNew();
         await Task.Delay(3000);
         await Task.WhenAll(e.Http.DeleteAsync("/v1/slots/tx"), e.Http.DeleteAsync("/v1/slots/tx2"));
 
