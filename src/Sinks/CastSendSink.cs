@@ -188,8 +188,11 @@ public sealed class CastSendSink : IMediaSink
             await client.ConnectAsync(target.Host, target.Port <= 0 ? 8009 : target.Port, ct)
                 .ConfigureAwait(false);
             await client.LoadAsync(url, contentType, autoplay: true, ct).ConfigureAwait(false);
-            // The client is kept only after a successful LOAD; a failed one is disposed below.
-            _client = client;
+            // The client is kept only after a successful LOAD; a failed one is disposed below. A
+            // teardown that ran meanwhile (it cancels ct before it takes _client) leaves it to us.
+            Interlocked.Exchange(ref _client, client);
+            if (ct.IsCancellationRequested && Interlocked.CompareExchange(ref _client, null, client) == client)
+                throw new OperationCanceledException(ct);
             return true;
         }
         catch (Exception ex)
@@ -250,13 +253,13 @@ public sealed class CastSendSink : IMediaSink
     public void SubmitAudio(AudioFrame frame)
     {
         LastAudio = frame;
-        if (_encoder is null)
+        if (_encoder is not { } encoder)
         {
             return;
         }
 
         byte[] pcm = PcmConvert.ToPcm16Bytes(frame.Interleaved);
-        _encoder.SendAudio(pcm);
+        encoder.SendAudio(pcm);
     }
 
     /// <summary>
@@ -265,7 +268,9 @@ public sealed class CastSendSink : IMediaSink
     /// </summary>
     private async Task KeepalivePumpAsync(CancellationToken ct)
     {
-        if (_encoder is null)
+        // Read once: teardown nulls the field while this loop may still be running.
+        CastHlsEncoder? encoder = _encoder;
+        if (encoder is null)
         {
             return;
         }
@@ -281,16 +286,16 @@ public sealed class CastSendSink : IMediaSink
         TimeSpan delay = TimeSpan.FromMilliseconds(1000.0 / fps);
         try
         {
-            while (!ct.IsCancellationRequested && _encoder is not null)
+            while (!ct.IsCancellationRequested)
             {
                 if (LastVideo is null)
                 {
-                    _encoder.SendVideo(black);
+                    encoder.SendVideo(black);
                 }
 
                 if (LastAudio is null)
                 {
-                    _encoder.SendAudio(silence);
+                    encoder.SendAudio(silence);
                 }
 
                 await Task.Delay(delay, ct).ConfigureAwait(false);
@@ -306,11 +311,8 @@ public sealed class CastSendSink : IMediaSink
         _life?.Cancel();
         _life?.Dispose();
         _life = null;
-        if (_client is not null)
-        {
-            await _client.DisposeAsync().ConfigureAwait(false);
-            _client = null;
-        }
+        if (Interlocked.Exchange(ref _client, null) is { } client)
+            await client.DisposeAsync().ConfigureAwait(false);
 
         // A detached go-chromecast keeps playing on its own, so a separate "stop" call is sent to
         // the device before the sidecar handle is disposed.

@@ -67,6 +67,9 @@ public sealed class FfmpegSendSink : IMediaSink
 
         try
         {
+            // A publish kept from an earlier open (started, not connected) is released first.
+            if (_publish is not null)
+                await _publish.DisposeAsync().ConfigureAwait(false);
             _publish = new FfmpegRawPublish(_ffmpegPath, Url, _logger, w, h, fps, audio);
             await _publish.StartAsync(ct).ConfigureAwait(false);
             // A start that does not throw can still leave the publish not connected; then the sink

@@ -145,10 +145,14 @@ public sealed class LocalAudioSink : IMediaSink
 
         lock (_gate)
         {
-            // Each packet replaces any samples still unplayed instead of queuing after them;
-            // whatever the callback has not consumed yet is dropped. The callback reads the
+            // Each packet is queued after the samples still unplayed, so the callback plays the
+            // blocks back to back; past a quarter second of backlog the oldest samples go, so a
+            // producer running ahead of the device builds no latency. The callback reads the
             // stream's channel count, so the frame's channels are mapped onto it first.
-            _pending = MapChannels(frame.Interleaved, frame.Channels, _streamChannels);
+            var mapped = MapChannels(frame.Interleaved, frame.Channels, _streamChannels);
+            int keep = Math.Min(_pending.Length - _pendingOffset,
+                Math.Max(0, _sampleRate / 4 * _streamChannels - mapped.Length));
+            _pending = [.. _pending.AsSpan(_pending.Length - keep), .. mapped];
             _pendingOffset = 0;
         }
     }

@@ -39,9 +39,9 @@ public sealed class AirPlayReceiveSource : IMediaSource
     private readonly LinearPcmResampler _toGraph = new(2, 44100, 48000);
     /// <summary>
     /// Continuations run asynchronously so that completing this from the pump's packet callback
-    /// does not run the ingest loop inline on the pump's thread.
+    /// does not run the ingest loop inline on the pump's thread. Each UxPlay open starts a new one.
     /// </summary>
-    private readonly TaskCompletionSource _videoRtpReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private TaskCompletionSource _videoRtpReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public AirPlayReceiveSource(SourceDefinition def, AirPlayBinaryProvider provider, string? ffmpegPath, ILogger? logger = null)
     {
@@ -165,6 +165,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
         if (_videoPump != null && !string.IsNullOrWhiteSpace(_ffmpegPath) && _sdpPath != null)
         {
             var pump = _videoPump;
+            _videoRtpReady = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             // Start relaying only once the client actually sends RTP; forwarding before FFmpeg's
             // socket is listening would drop/backlog the first keyframes.
             _videoPumpLoop = Task.Run(() => pump.RunAsync(OnVideoRtpArrived, _cts.Token), _cts.Token);
@@ -221,9 +222,15 @@ public sealed class AirPlayReceiveSource : IMediaSource
                     ingest.VideoReceived += OnVideo;
                     await ingest.StartAsync(ct).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) { return; }
+                catch (OperationCanceledException)
+                {
+                    if (ingest is not null) await StopIngestAsync(ingest).ConfigureAwait(false);
+                    return;
+                }
                 catch (Exception ex)
                 {
+                    // The ingest that failed to start is released before the next attempt makes another.
+                    if (ingest is not null) await StopIngestAsync(ingest).ConfigureAwait(false);
                     _logger.LogWarning(ex, "AirPlay receive '{Id}' FFmpeg ingest failed to start; retrying", Id);
                     // A failed start is retried after 400 ms; cancellation during this delay exits
                     // through the outer catch.

@@ -21,10 +21,12 @@ public sealed class CastReceiveSource : IMediaSource
     private readonly ILogger _logger;
 
     /// <summary>
-    /// Host and ingest are replaced or nulled by event handlers on worker threads, outside _gate.
+    /// Host and ingest are replaced or nulled outside _gate; the ingest by the LOAD and STOP work,
+    /// which runs on worker threads one item at a time, in the order the events arrived.
     /// </summary>
     private CastReceiverHost? _host;
     private FfmpegRawIngest? _ingest;
+    private Task _ingestWork = Task.CompletedTask;
     private VideoFrame? _video;
     private AudioFrame? _audio;
     private readonly object _gate = new();
@@ -110,20 +112,24 @@ public sealed class CastReceiveSource : IMediaSource
     }
 
     /// <summary>
-    /// Runs on a worker so the Cast host's event thread is not held up by FFmpeg startup.
+    /// Runs on a worker so the Cast host's event thread is not held up by FFmpeg startup; it is
+    /// queued after earlier LOAD and STOP work, so two ingests never start side by side.
     /// </summary>
     private void OnMediaLoaded(CastMediaLoad load)
-        => _ = Task.Run(() => IngestAsync(load));
+    {
+        lock (_gate)
+            _ingestWork = _ingestWork.ContinueWith(_ => IngestAsync(load), TaskScheduler.Default).Unwrap();
+    }
 
     /// <summary>
-    /// Stopping FFmpeg runs in the background, while cached frames are cleared at once so tiles go
-    /// empty right away.
+    /// Stopping FFmpeg runs in the background, queued like a LOAD so it stops only the media loaded
+    /// before it, while cached frames are cleared at once so tiles go empty right away.
     /// </summary>
     private void OnMediaStopped()
     {
-        _ = Task.Run(StopIngestAsync);
         lock (_gate)
         {
+            _ingestWork = _ingestWork.ContinueWith(_ => StopIngestAsync(), TaskScheduler.Default).Unwrap();
             _video = null;
             _audio = null;
         }

@@ -205,8 +205,8 @@ public sealed class FfmpegReceiveSource : IMediaSource
                 {
                     await WaitForIngestSessionAsync(ingest, dropped.Task, ct).ConfigureAwait(false);
                     // Reaching here without cancellation means the session ended, so a restart
-                    // follows.
-                    if (!ct.IsCancellationRequested)
+                    // follows; a fault already set Error, keeping its own reconnect message.
+                    if (!ct.IsCancellationRequested && !dropped.Task.IsCompleted)
                         Error = "FFmpeg reconnecting…";
                 }
                 finally

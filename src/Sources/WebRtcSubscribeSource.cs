@@ -134,6 +134,9 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                     var dropped = new TaskCompletionSource(
                         TaskCreationOptions.RunContinuationsAsynchronously);
                     var latch = new LiveKitConnectDropLatch();
+                    // The track readers of this room end when the loop leaves the room, or on shutdown.
+                    using var roomCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    var roomCt = roomCts.Token;
                     EventHandler<TrackSubscribedEventArgs>? onTrack = null;
                     try
                     {
@@ -148,12 +151,12 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                                 // until a mask arrives to merge with them.
                                 if (isMask)
                                     _alpha.ExpectMask = true;
-                                // Each track is read on its own task with the run token, so
-                                // readers stop only on shutdown, not when this room drops.
-                                _ = Task.Run(() => ConsumeVideoAsync(video, e.Publication, isMask, ct), ct);
+                                // Each track is read on its own task with the room's token, so
+                                // readers stop when this room is left, not only on shutdown.
+                                _ = Task.Run(() => ConsumeVideoAsync(video, e.Publication, isMask, roomCt), roomCt);
                             }
                             else if (e.Track is RemoteAudioTrack audio)
-                                _ = Task.Run(() => ConsumeAudioAsync(audio, ct), ct);
+                                _ = Task.Run(() => ConsumeAudioAsync(audio, roomCt), roomCt);
                         };
                         EventHandler<DisconnectReason> onDisconnected = (_, _) =>
                         {
@@ -225,6 +228,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                             {
                                 // ignore close races
                             }
+                            roomCts.Cancel();
                         }
                         if (!ct.IsCancellationRequested)
                             Error = "LiveKit publisher disconnected — reconnecting…";
@@ -257,6 +261,7 @@ public sealed class WebRtcSubscribeSource : IMediaSource, IAsyncDisposable
                         {
                             // ignore close races
                         }
+                        roomCts.Cancel();
                     }
                 }
 

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using MediaNode.Tests.Support;
+using TelreLia.MediaNode.Graph;
+using TelreLia.MediaNode.Sinks;
 using Xunit;
 
 namespace MediaNode.Tests;
@@ -68,6 +70,23 @@ public sealed class FfmpegEngineTests
             var duration = double.Parse(lines.Single(l => l.StartsWith("duration=")).Split('=')[1], System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(duration, 2.5, published.Elapsed.TotalSeconds);
         }
+    }
+
+    /// <summary>Opening a sink again releases the earlier open's publish, so one ffmpeg writes the target.</summary>
+    [Fact]
+    public async Task Reopened_sink_keeps_one_ffmpeg_for_its_target()
+    {
+        var target = Path.Combine(EngineProcess.NewTempDir("reopen"), "out.mkv");
+        static int Writers(string target) => Directory.EnumerateDirectories("/proc")
+            .Count(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(target); } catch (SystemException) { return false; } });
+        await using (var sink = new FfmpegSendSink(new SinkDefinition { Id = "tx", Kind = "ffmpeg", Url = target }, FfmpegIngestTests.Ffmpeg))
+        {
+            await sink.OpenAsync();
+            await sink.OpenAsync();
+            Assert.True(sink.IsOpen, sink.Error);
+            Assert.Equal(1, Writers(target));
+        }
+        Assert.Equal(0, Writers(target));
     }
 
     [Fact]

@@ -78,6 +78,13 @@ public sealed class LocalAudioTests
         var played = samples.AsSpan(Array.FindIndex(samples, s => s != 0f));
         var tone = samples.Where(s => s != 0f).ToArray();
         Assert.True(tone.Length > 0.4 * played.Length, $"tone fills only {tone.Length} of {played.Length} frames");
+        // Past the start-up gap, blocks queue behind the unplayed ones: the last 1.5 s has no
+        // silent holes (a block replacing the unplayed rest leaves one every few periods).
+        var gaps = 0;
+        for (var i = played.Length - 72_000; i < played.Length - 1; i++)
+            if (played[i] == 0f && played[i - 1] != 0f && played[i + 1] == 0f)
+                gaps++;
+        Assert.True(gaps < 5, $"{gaps} silent holes in the last 1.5 s");
         Assert.InRange(tone.Max(MathF.Abs), 0.24f, 0.26f);
         var rising = 0;
         for (var i = 1; i < tone.Length; i++)
