@@ -118,9 +118,11 @@ public static class Program
             Console.CancelKeyPress += (_, e) =>
             {
                 // Cancelling the event keeps the process alive so the handler can unwind, dispose
-                // the host and graph, and still print the inspect result.
+                // the host and graph, and still print the inspect result. The source is disposed
+                // before them, so a later Ctrl+C during that disposal finds it gone.
                 e.Cancel = true;
-                cts.Cancel();
+                try { cts.Cancel(); }
+                catch (ObjectDisposedException) { }
             };
 
             if (!noListen)

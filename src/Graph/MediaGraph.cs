@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using TelreLia.MediaNode.Audio;
 using TelreLia.MediaNode.AirPlay;
 using TelreLia.MediaNode.Cast;
@@ -380,8 +381,16 @@ public sealed partial class MediaGraph : IAsyncDisposable
 
         var created = CreateSink(def);
         // Unlike sources, an open failure here throws and leaves the previous sink in place and
-        // the stored definition unchanged.
-        await created.OpenAsync(ct).ConfigureAwait(false);
+        // the stored definition unchanged; the sink that failed to open is disposed.
+        try
+        {
+            await created.OpenAsync(ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            await created.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         if (created is WebRtcContributeSink wrtc)
             def.Identity = wrtc.Identity;
 
@@ -423,7 +432,17 @@ public sealed partial class MediaGraph : IAsyncDisposable
             await old.DisposeAsync().ConfigureAwait(false);
 
         var created = CreateSink(def);
-        await created.OpenAsync(ct).ConfigureAwait(false);
+        // A sink whose open throws still takes the slot (closed), so it is disposed with the slot
+        // and a later recovery reopens it; the failure is rethrown once it is in place.
+        ExceptionDispatchInfo? openFailed = null;
+        try
+        {
+            await created.OpenAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            openFailed = ExceptionDispatchInfo.Capture(ex);
+        }
         if (created is WebRtcContributeSink wc)
             def.Identity = wc.Identity;
 
@@ -440,6 +459,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
 
         if (stale is not null)
             await stale.DisposeAsync().ConfigureAwait(false);
+        openFailed?.Throw();
     }
 
     /// <summary>
@@ -1613,7 +1633,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
         if (src is null)
             return (false, false, $"source '{sourceId}' not found");
         if (src is not IPtzControllable ptz)
-            return (false, false, $"source '{sourceId}' does not support NDI PTZ");
+            return (true, false, $"source '{sourceId}' does not support NDI PTZ");
         if (!ptz.PtzSupported)
             return (true, false, null);
         // Both pan/tilt and zoom are always sent; it fails only if both are rejected.

@@ -145,6 +145,13 @@ public sealed class MediaNodeHost : IAsyncDisposable
                     lo.Protocols = HttpProtocols.Http2;
                 });
             }
+            else
+            {
+                // gRPC needs HTTP/2, which Kestrel speaks without TLS only on an endpoint without
+                // HTTP/1, so gRPC gets a free port of its own on the HTTP host, bound after it.
+                var http = new Uri(_listen.HttpUrl);
+                BindHttp(options, $"{http.Scheme}://{http.Host}:0", HttpProtocols.Http2);
+            }
         });
 
         builder.Services.AddGrpc();
@@ -183,7 +190,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
             _httpListen = addrs.FirstOrDefault(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase)) ?? string.Join(", ", addrs);
         _grpcListen = !string.IsNullOrWhiteSpace(_listen.UnixSocketPath) && !OperatingSystem.IsWindows()
             ? _listen.UnixSocketPath!
-            : _httpListen;
+            : addrs?.LastOrDefault() ?? _httpListen;
     }
 
     private void MapJsonApi(WebApplication app)
@@ -665,7 +672,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
         });
     }
 
-    private void BindHttp(KestrelServerOptions options, string url)
+    private void BindHttp(KestrelServerOptions options, string url, HttpProtocols protocols = HttpProtocols.Http1)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
             throw new ArgumentException($"Invalid listen URL '{url}'");
@@ -677,7 +684,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
         {
             options.Listen(IPAddress.Loopback, port, lo =>
             {
-                lo.Protocols = HttpProtocols.Http1;
+                lo.Protocols = protocols;
             });
             return;
         }
@@ -686,14 +693,14 @@ public sealed class MediaNodeHost : IAsyncDisposable
         {
             options.ListenAnyIP(port, lo =>
             {
-                lo.Protocols = HttpProtocols.Http1;
+                lo.Protocols = protocols;
             });
             return;
         }
 
         options.Listen(IPAddress.Parse(host), port, lo =>
         {
-            lo.Protocols = HttpProtocols.Http1;
+            lo.Protocols = protocols;
         });
     }
 

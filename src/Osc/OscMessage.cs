@@ -1,3 +1,6 @@
+using System.Buffers.Binary;
+using System.Globalization;
+
 namespace TelreLia.MediaNode.Osc;
 
 /// <summary>
@@ -37,7 +40,7 @@ public sealed class OscMessage
             float f => f,
             int i => i,
             double d => (float)d,
-            string s when float.TryParse(s, out var f2) => f2,
+            string s when float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var f2) => f2,
             _ => 0f
         } : 0f;
 
@@ -88,8 +91,8 @@ public sealed class OscMessage
             var args = new List<object>();
             foreach (var tag in typeTags.AsSpan(1))
             {
-                // Unknown tags are skipped without consuming bytes, so data after one is read out
-                // of step.
+                // Unknown tags are skipped without consuming bytes; blob, int64, double and timetag
+                // payloads are read, so the arguments after them stay in step.
                 var arg = ReadArgument(data, ref pos, tag);
                 if (arg != null)
                     args.Add(arg);
@@ -166,7 +169,7 @@ public sealed class OscMessage
     private static void WriteArgument(MemoryStream ms, object arg)
     {
         // Bool arguments carry no payload, as their T/F tag holds the value; other types outside
-        // int, float and string write nothing although tagged as strings.
+        // int, float and string go out as their invariant text (null as ""), matching their 's' tag.
         switch (arg)
         {
             case int i:
@@ -175,8 +178,10 @@ public sealed class OscMessage
             case float f:
                 WriteFloat(ms, f);
                 break;
-            case string s:
-                WriteString(ms, s);
+            case bool:
+                break;
+            default:
+                WriteString(ms, Convert.ToString(arg, CultureInfo.InvariantCulture) ?? "");
                 break;
         }
     }
@@ -218,8 +223,27 @@ public sealed class OscMessage
         's' => ReadString(data, ref pos),
         'T' => true,
         'F' => false,
+        'h' or 't' => ReadInt64(data, ref pos),
+        'd' => BitConverter.Int64BitsToDouble(ReadInt64(data, ref pos)),
+        'b' => ReadBlob(data, ref pos),
         _ => null
     };
+
+    private static long ReadInt64(ReadOnlySpan<byte> data, ref int pos)
+    {
+        var value = BinaryPrimitives.ReadInt64BigEndian(data.Slice(pos, 8));
+        pos += 8;
+        return value;
+    }
+
+    /// <summary>An int32 size, the bytes, then padding to a 4-byte boundary.</summary>
+    private static byte[] ReadBlob(ReadOnlySpan<byte> data, ref int pos)
+    {
+        var size = ReadInt32(data, ref pos);
+        var blob = data.Slice(pos, size).ToArray();
+        pos += (size + 3) & ~3;
+        return blob;
+    }
 
     private static int ReadInt32(ReadOnlySpan<byte> data, ref int pos)
     {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Grpc.Net.Client;
 using MediaNode.Tests.Support;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -175,6 +176,28 @@ public sealed class ControlPlaneTests
         Assert.True((await c.RemoveSlotAsync(new SlotId { Id = "out-0" })).Ok);
         Assert.DoesNotContain((await c.GetStatusAsync(new StatusRequest())).Sinks, s => s.Id == "out-0");
         Assert.Contains((await c.GetCatalogAsync(new CatalogRequest())).Sources, k => k.ToString().Contains("test-pattern"));
+    }
+
+    /// <summary>Arguments other than int, float, string and bool go out as their text, so later ones stay in step.</summary>
+    [Fact]
+    public void OscMessageWritesOtherArgumentsAsText()
+    {
+        var back = OscMessage.Parse(new OscMessage("/x", 1.5, 7L, null!, 3).ToBytes())!;
+        Assert.Equal(new object[] { "1.5", "7", "", 3 }, back.Arguments.ToArray());
+    }
+
+    /// <summary>Without a Unix socket, gRPC answers at the TCP address the start line gives, beside HTTP/1 JSON.</summary>
+    [Fact]
+    public async Task GrpcWithoutAUnixSocketAnswersAtTheAdvertisedAddress()
+    {
+        await using var e = await EngineProcess.StartAsync(unixSocket: false);
+        var line = await e.WaitForLineAsync(l => l.StartsWith("medianode-engine listen", StringComparison.Ordinal), Wait);
+        var grpc = line.Split(' ').Single(w => w.StartsWith("grpc=", StringComparison.Ordinal))["grpc=".Length..];
+        Assert.StartsWith("http://127.0.0.1:", grpc);
+        using var channel = GrpcChannel.ForAddress(grpc);
+        var status = await new MediaNodeControl.MediaNodeControlClient(channel).GetStatusAsync(new StatusRequest());
+        Assert.Equal(grpc, status.GrpcListen);
+        Assert.True((bool)(await e.GetJsonAsync("/v1/status"))["ok"]!);
     }
 
     [Fact]
