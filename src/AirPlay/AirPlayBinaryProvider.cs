@@ -440,12 +440,12 @@ public sealed class AirPlayBinaryProvider
                 return false;
             }
 
-            // Both streams are read to the end before waiting, as the version text may be on
-            // either; a process that holds its pipes open blocks here before the timeout applies.
-            var text = proc.StandardOutput.ReadToEnd() + "\n" + proc.StandardError.ReadToEnd();
-            // A process still running after 2.5 seconds is killed with its children and treated as
-            // lacking the token.
-            if (!proc.WaitForExit(2500))
+            // Both streams are read at once, as the version text may be on either; the reads and
+            // the exit each get 2.5 seconds, so a process that holds its pipes open cannot block.
+            var output = Task.WhenAll(proc.StandardOutput.ReadToEndAsync(), proc.StandardError.ReadToEndAsync());
+            // A process still running, or still holding its pipes, after that is killed with its
+            // children and treated as lacking the token.
+            if (!output.Wait(2500) || !proc.WaitForExit(2500))
             {
                 try
                 {
@@ -459,7 +459,7 @@ public sealed class AirPlayBinaryProvider
                 return false;
             }
 
-            return text.Contains(token, StringComparison.OrdinalIgnoreCase);
+            return string.Join("\n", output.Result).Contains(token, StringComparison.OrdinalIgnoreCase);
         }
         catch
         {

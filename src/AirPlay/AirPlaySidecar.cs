@@ -24,7 +24,7 @@ internal sealed class AirPlaySidecar : IAsyncDisposable
     /// <summary>
     /// Also true after StopAsync, which clears the process.
     /// </summary>
-    public bool HasExited => _process is null || _process.HasExited;
+    public bool HasExited => _process is not { } proc || proc.HasExited;
 
     public int? ExitCode
     {

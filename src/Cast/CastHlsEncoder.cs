@@ -154,9 +154,8 @@ public sealed class CastHlsEncoder : IAsyncDisposable
             {
                 using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, ct);
                 acceptCts.CancelAfter(TimeSpan.FromSeconds(8));
-                // Only the video accept is awaited, bounded to 8 seconds; a timeout or
-                // cancellation lands in the catch below, which stops the encoder and reports the
-                // tail of ffmpeg's stderr.
+                // Only the video accept is awaited, bounded to 8 seconds; a timeout lands in the
+                // catch below, which stops the encoder and reports the tail of ffmpeg's stderr.
                 var tc = await videoListener.AcceptTcpClientAsync(acceptCts.Token).ConfigureAwait(false);
                 tc.NoDelay = true;
                 _videoStream = tc.GetStream();
@@ -182,16 +181,26 @@ public sealed class CastHlsEncoder : IAsyncDisposable
                     {
                         _logger.LogDebug(ex, "Cast HLS audio socket not connected");
                     }
-                }, _cts.Token);
+                    finally
+                    {
+                        // One connection or none: the listener closes either way.
+                        try { audioListener.Stop(); } catch { }
+                    }
+                });
             }
 
             IsConnected = true;
         }
-        catch
+        catch (Exception ex)
         {
+            // Only the 8 second bound (neither stop nor the caller cancelled) reads as a timeout;
+            // the caller's cancellation and other failures keep their own exception.
+            bool timedOut = ex is OperationCanceledException && !ct.IsCancellationRequested && !_cts.IsCancellationRequested;
             videoListener?.Stop();
             audioListener?.Stop();
             await StopAsync().ConfigureAwait(false);
+            if (!timedOut)
+                throw;
             throw new TimeoutException("FFmpeg did not connect to the Cast HLS sockets. " + LastErrorSummary());
         }
     }

@@ -4,6 +4,7 @@ using LiveKit.Rtc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Threading.Channels;
+using TelreLia.MediaNode.Sinks;
 
 namespace TelreLia.MediaNode.Rtc;
 
@@ -55,6 +56,8 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
     private bool _keyed;
     private DateTime _lastFillUtc;
     private CancellationTokenSource? _pumpCts;
+    private Task _pumps = Task.CompletedTask;
+    private int _audioChannels;
     private bool _sessionLive;
     private int _programFill;
 
@@ -163,14 +166,11 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         CancellationToken linked = _pumpCts.Token;
         // All pumps share one token so DisposeAsync stops them together. The mask pump starts only
         // in keyed mode, so submitted masks are never read otherwise.
-        _ = Task.Run(() => PumpHoldAsync(linked), linked);
-        _ = Task.Run(() => PumpFillAsync(linked), linked);
-        if (keyed)
-        {
-            _ = Task.Run(() => PumpMaskAsync(linked), linked);
-        }
-
-        _ = Task.Run(() => PumpAudioAsync(linked), linked);
+        Task hold = Task.Run(() => PumpHoldAsync(linked), linked);
+        Task fill = Task.Run(() => PumpFillAsync(linked), linked);
+        Task mask = keyed ? Task.Run(() => PumpMaskAsync(linked), linked) : Task.CompletedTask;
+        Task audio = Task.Run(() => PumpAudioAsync(linked), linked);
+        _pumps = Task.WhenAll(hold, fill, mask, audio);
     }
 
     private void OnRoomDisconnected(object? sender, DisconnectReason reason)
@@ -365,8 +365,9 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
                 {
                     // Channels are clamped to 1..2 for the source.
                     int channels = Math.Clamp(frame.Channels, 1, 2);
-                    // The source is fixed to the first chunk's rate; later chunks with a different
-                    // rate or channel count are still sent with their own values.
+                    _audioChannels = channels;
+                    // The source is fixed to the first chunk's rate and channels; later chunks with a
+                    // different rate are still sent at their own rate.
                     _audioSource = new AudioSource(frame.SampleRate, channels, 1000);
                     _audioTrack = LocalAudioTrack.Create("audio", _audioSource);
                     if (_room?.LocalParticipant != null)
@@ -379,12 +380,14 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
                     _logger.LogInformation("Audio track published {Rate}Hz {Ch}ch", frame.SampleRate, channels);
                 }
 
-                short[] pcm = ToPcm16(frame.Interleaved);
+                // Every chunk is sent in the source's channel count: a chunk with more channels
+                // keeps its first ones, a mono chunk feeds each channel.
+                short[] pcm = ToPcm16(LocalAudioSink.MapChannels(frame.Interleaved, frame.Channels, _audioChannels));
                 int samplesPerChannel = frame.FramesPerChannel;
                 var audioFrame = new LiveKit.Rtc.AudioFrame(
                     pcm,
                     frame.SampleRate,
-                    frame.Channels,
+                    _audioChannels,
                     samplesPerChannel);
                 // CancellationToken.None means a capture already started runs to completion; the
                 // pump stops only at the next channel read.
@@ -525,8 +528,8 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
     {
         try
         {
-            // Cancelling first stops the pumps from capturing into sources that are disposed
-            // below.
+            // Cancelling first, and waiting for the pumps below, stops them from capturing into
+            // sources that are disposed after that.
             _pumpCts?.Cancel();
         }
         catch
@@ -538,6 +541,16 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         _fill.Writer.TryComplete();
         _mask.Writer.TryComplete();
         _audio.Writer.TryComplete();
+        try
+        {
+            // Bounded, as a pump may sit in a publish call that does not take the token.
+            await _pumps.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
+        }
+        catch
+        {
+            // ignore during teardown
+        }
+
         try
         {
             if (_room?.LocalParticipant != null)
@@ -576,6 +589,15 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         try
         {
             _maskSource?.Dispose();
+        }
+        catch
+        {
+            // ignore during teardown
+        }
+
+        try
+        {
+            _audioSource?.Dispose();
         }
         catch
         {

@@ -720,7 +720,18 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
             if (string.IsNullOrWhiteSpace(token))
                 return false;
             var http = CreateClient(baseUrl, token);
-            using var probe = await http.GetAsync("/api/v1/webrtc/sources", ct).ConfigureAwait(false);
+            HttpResponseMessage response;
+            try
+            {
+                response = await http.GetAsync("/api/v1/webrtc/sources", ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A probe that times out or fails on the network drops the new client as well.
+                http.Dispose();
+                throw;
+            }
+            using var probe = response;
             if (!probe.IsSuccessStatusCode)
             {
                 http.Dispose();

@@ -124,6 +124,19 @@ public sealed class AirPlayTests
         Assert.Equal(AirPlayBinaryProvider.SendMissingMessage(), (string?)Entry("sinks")["unavailableReason"]);
     }
 
+    /// <summary>A shairport-sync outside the bundle whose <c>-V</c> never ends is given up on, not waited for.</summary>
+    [Fact]
+    public async Task ShairportVersionProbe_ThatNeverEnds_IsGivenUp()
+    {
+        var exe = Path.Combine(EngineProcess.NewTempDir("airplay-probe"), "shairport-sync");
+        await File.WriteAllTextAsync(exe, "#!/bin/sh\nexec sleep 300\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await using var engine = await EngineProcess.StartAsync(env: new Dictionary<string, string> { [AirPlayBinaryProvider.ShairportEnv] = exe });
+
+        var catalog = await engine.GetJsonAsync("/v1/catalog").WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.False((bool)catalog["sources"]!.AsArray().Single(e => (string?)e!["kind"] == "airplay")!["available"]!);
+    }
+
     [Fact]
     public async Task ShairportStdout_ReadsEndingMidSample_StayAligned()
     {

@@ -147,6 +147,40 @@ public sealed class WebRtcShowServerTests
         Assert.Equal("http://cdn/x?a=1", byUrl);
     }
 
+    /// <summary>Four-channel audio goes into the two-channel track as its first two channels.</summary>
+    [Fact]
+    public async Task ContributedAudioIsSentInTheTrackChannelCount()
+    {
+        var room = $"ch-{Guid.NewGuid():N}";
+        var first = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var listener = new LiveKit.Rtc.Room();
+        listener.TrackSubscribed += (_, e) =>
+        {
+            if (e.Track is LiveKit.Rtc.RemoteAudioTrack track)
+                _ = Task.Run(async () =>
+                {
+                    using var stream = new LiveKit.Rtc.AudioStream(track, 48000, 2);
+                    await foreach (var chunk in stream)
+                        first.TrySetResult(chunk.Frame.DataBytes);
+                });
+        };
+        await listener.ConnectAsync(ShowServerProcess.RtcUrl, ShowServerProcess.JoinToken(room, "listener"), new LiveKit.Rtc.RoomOptions { AutoSubscribe = true });
+        await using var publisher = new TelreLia.MediaNode.Rtc.LiveKitContributePublisher();
+        await publisher.ConnectAsync([ShowServerProcess.RtcUrl], ShowServerProcess.JoinToken(room, "publisher"), keyed: false);
+
+        var quad = new float[480 * 4];
+        for (var i = 0; i < quad.Length; i++)
+            quad[i] = (i % 4 + 1) / 8f;
+        // Sent until the listener's stream, opened once the track is subscribed, reads a chunk.
+        for (var i = 0; i < 500 && !first.Task.IsCompleted; i++, await Task.Delay(20))
+            publisher.SubmitAudio(new TelreLia.MediaNode.AudioFrame { Interleaved = quad, Channels = 4, SampleRate = 48000 });
+        var pcm = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(await first.Task.WaitAsync(TimeSpan.FromSeconds(1))).ToArray();
+        Assert.Equal(480 * 2, pcm.Length);
+        for (var i = 0; i < pcm.Length; i++)
+            Assert.Equal((short)((i % 2 + 1) / 8f * short.MaxValue), pcm[i]);
+        await listener.DisconnectAsync();
+    }
+
     [Fact]
     public async Task SourceWithItsOwnUrlAndTokenJoinsWhileTheServerIsDisconnected()
     {
