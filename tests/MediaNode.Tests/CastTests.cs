@@ -76,11 +76,15 @@ public sealed class CastTests
         await WaitForMediaAsync(rx);
 
         // The source's thumbnail shows the 75% SMPTE bars: white, yellow, cyan, green, magenta, red, blue.
-        var rgb = await DecodeRgbAsync(await rx.Http.GetByteArrayAsync("/v1/sources/rx/thumb?format=png"), 70, 30);
+        // The stream opens with the sink's black lead-in, and under load the receiver's video can
+        // trail its audio, so the bars are waited for.
         int[][] bars = [[191, 191, 191], [191, 191, 0], [0, 191, 191], [0, 191, 0], [191, 0, 191], [191, 0, 0], [0, 0, 191]];
-        for (var i = 0; i < 7; i++)
-            for (var c = 0; c < 3; c++)
-                Assert.InRange(rgb[(10 * 70 + 5 + 10 * i) * 3 + c], bars[i][c] - 50, bars[i][c] + 50);
+        await rx.WaitUntilAsync(async () =>
+        {
+            var rgb = await DecodeRgbAsync(await rx.Http.GetByteArrayAsync("/v1/sources/rx/thumb?format=png"), 70, 30);
+            return Enumerable.Range(0, 7).All(i => Enumerable.Range(0, 3)
+                .All(c => Math.Abs(rgb[(10 * 70 + 5 + 10 * i) * 3 + c] - bars[i][c]) <= 50));
+        }, TimeSpan.FromSeconds(10), "the bars in the receiver's thumbnail");
 
         await rx.Http.DeleteAsync("/v1/slots/tv");
         // The graph keeps serving a source's last frame, so the source's own state tells.
