@@ -1,7 +1,6 @@
 using TelreLia.MediaNode.AirPlay;
 using TelreLia.MediaNode.Cast;
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Media;
 using TelreLia.Io.Media;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

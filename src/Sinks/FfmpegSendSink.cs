@@ -1,7 +1,6 @@
 using TelreLia.Io.Media.Ingest;
 using TelreLia.Io.Media.Senders;
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Media;
 using TelreLia.MediaNode.Sources;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

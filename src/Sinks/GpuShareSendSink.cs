@@ -1,5 +1,4 @@
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Media;
 using TelreLia.MediaNode.Share;
 
 namespace TelreLia.MediaNode.Sinks;

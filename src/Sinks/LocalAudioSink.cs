@@ -3,7 +3,6 @@ using TelreLia.Core;
 using TelreLia.Io;
 using TelreLia.Io.Media;
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Media;
 using TelreLia.MediaNode.Share;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -1,7 +1,6 @@
 using TelreLia.Io.Media;
 using TelreLia.Io.Media.Senders;
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Media;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -1,6 +1,5 @@
 using TelreLia.Core.Media.TestPatterns;
 using TelreLia.MediaNode.Graph;
-using TelreLia.MediaNode.Rendering;
 
 namespace TelreLia.MediaNode.Sources;
 
