@@ -1,5 +1,3 @@
-using TelreLia.MediaNode.Transport;
-
 namespace TelreLia.MediaNode.Graph;
 
 /// <summary>Per-sink ring delay.</summary>
