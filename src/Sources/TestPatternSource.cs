@@ -16,11 +16,11 @@ public sealed class TestPatternSource : IMediaSource
         Kind = "test-pattern";
         Label = string.IsNullOrWhiteSpace(def.Label) ? def.Id : def.Label;
         // Without a GeneratorId, the source id names the generator.
-        var sink = string.IsNullOrWhiteSpace(def.GeneratorId) ? def.Id : def.GeneratorId!;
+        var generatorId = string.IsNullOrWhiteSpace(def.GeneratorId) ? def.Id : def.GeneratorId!;
         var kind = ParseKind(def.PatternKind);
         // The size is floored at 86 by 2 pixels, so an unset or zero size still gives a drawable
         // frame.
-        _generator = new VideoTestPatternGenerator(sink, Math.Max(86, def.Width), Math.Max(2, def.Height), kind);
+        _generator = new VideoTestPatternGenerator(generatorId, Math.Max(VideoFrameIdentity.StampWidth, def.Width), Math.Max(VideoFrameIdentity.StampHeight, def.Height), kind);
         // Zero or negative becomes 30, and the result is kept within 1 to 120. This value is only
         // exposed; reads are not paced by it.
         Fps = Math.Clamp(def.Fps <= 0 ? 30 : def.Fps, 1, 120);
