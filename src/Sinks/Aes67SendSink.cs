@@ -130,9 +130,9 @@ public sealed class Aes67SendSink : IMediaSink, IAsyncDisposable
     {
         // Each packet is a 12-byte RTP header plus 3 bytes per sample; at 48 kHz stereo that is 12
         // + 48 × 2 × 3 = 300 bytes.
-        var payload = new byte[12 + samples.Length * 3];
-        RtpPacket.WriteHeader(payload.AsSpan(0, 12), _payloadType, _sequence, _rtpTimestamp, _ssrc);
-        RtpPacket.EncodeFloatsAsL24(samples, payload.AsSpan(12));
+        var payload = new byte[RtpPacket.HeaderSize + samples.Length * 3];
+        RtpPacket.WriteHeader(payload.AsSpan(0, RtpPacket.HeaderSize), _payloadType, _sequence, _rtpTimestamp, _ssrc);
+        RtpPacket.EncodeFloatsAsL24(samples, payload.AsSpan(RtpPacket.HeaderSize));
         try
         {
             _udp!.Send(payload, payload.Length, _destination);
