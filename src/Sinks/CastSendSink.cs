@@ -184,7 +184,7 @@ public sealed class CastSendSink : IMediaSink
         try
         {
             // Port zero or negative means the standard Cast port 8009.
-            await client.ConnectAsync(target.Host, target.Port <= 0 ? 8009 : target.Port, ct)
+            await client.ConnectAsync(target.Host, target.Port <= 0 ? CastDiscovery.DefaultPort : target.Port, ct)
                 .ConfigureAwait(false);
             await client.LoadAsync(url, contentType, autoplay: true, ct).ConfigureAwait(false);
             // The client is kept only after a successful LOAD; a failed one is disposed below. A
@@ -216,7 +216,7 @@ public sealed class CastSendSink : IMediaSink
             string[] args =
             [
                 "load", url, "--addr", target.Host,
-                "--port", (target.Port <= 0 ? 8009 : target.Port).ToString(),
+                "--port", (target.Port <= 0 ? CastDiscovery.DefaultPort : target.Port).ToString(),
                 "--content-type", contentType,
                 "--transcode=false",
                 "--detach",
@@ -326,7 +326,7 @@ public sealed class CastSendSink : IMediaSink
                     string[] stopArgs =
                     [
                         "stop", "--addr", target.Host, "--port",
-                        (target.Port <= 0 ? 8009 : target.Port).ToString(),
+                        (target.Port <= 0 ? CastDiscovery.DefaultPort : target.Port).ToString(),
                     ];
                     await using AirPlaySidecar stop = AirPlaySidecar.Start(
                         binary, stopArgs, redirectInput: false, redirectOutput: false);
