@@ -27,7 +27,7 @@ public sealed class AirPlaySendSink : IMediaSink, IAsyncDisposable
     private Task? _writer;
     private string? _fifoPath;
     private StreamWriter? _cmdPipe;
-    private readonly LinearPcmResampler _toAirPlay = new(2, 48000, 44100);
+    private readonly LinearPcmResampler _toAirPlay = new(AirPlayPcm.Channels, AirPlayPcm.GraphRate, AirPlayPcm.AirPlayRate);
     private readonly ConcurrentQueue<byte[]> _pending = new();
 
     public AirPlaySendSink(SinkDefinition def, AirPlayBinaryProvider provider, ILogger? logger = null)
@@ -118,12 +118,12 @@ public sealed class AirPlaySendSink : IMediaSink, IAsyncDisposable
         var stereo = AirPlayPcm.ToStereo(frame.Interleaved, frame.Channels);
         // 44.1 kHz input passes through unchanged, 48 kHz reuses the shared resampler, and any
         // other rate builds a new one for this frame only.
-        float[] s16 = frame.SampleRate == 44100 ? stereo
-            : frame.SampleRate == 48000 ? _toAirPlay.Resample(stereo)              // cached 48k→44.1k resampler (no per-frame alloc)
-            : new LinearPcmResampler(2, frame.SampleRate, 44100).Resample(stereo); // rare source rate: one-off allocation
+        float[] resampled = frame.SampleRate == AirPlayPcm.AirPlayRate ? stereo
+            : frame.SampleRate == AirPlayPcm.GraphRate ? _toAirPlay.Resample(stereo)              // cached 48k→44.1k resampler (no per-frame alloc)
+            : new LinearPcmResampler(AirPlayPcm.Channels, frame.SampleRate, AirPlayPcm.AirPlayRate).Resample(stereo); // rare source rate: one-off allocation
         // Fewer than two values is less than one stereo frame, so nothing is queued.
-        if (s16.Length < 2) return;
-        var bytes = AirPlayPcm.EncodeS16Le(s16);
+        if (resampled.Length < 2) return;
+        var bytes = AirPlayPcm.EncodeS16Le(resampled);
         // Bound: a slow/back-pressured child drops its OLDEST block rather than growing the backlog.
         if (_pending.Count > 64) _pending.TryDequeue(out _);
         _pending.Enqueue(bytes);
@@ -147,7 +147,7 @@ public sealed class AirPlaySendSink : IMediaSink, IAsyncDisposable
         // cli-raop takes its start time and action over a named FIFO.
         _fifoPath = AirPlayFifo.Create(Id);
         var args = new List<string> { "--protocol", "auto", "--port", target.Port.ToString(),
-            "--volume", "80", "--samplerate", 44100.ToString(), "--bitdepth", "16", "--channels", "2", "--cmdpipe", _fifoPath, target.Host };
+            "--volume", "80", "--samplerate", AirPlayPcm.AirPlayRate.ToString(), "--bitdepth", "16", "--channels", "2", "--cmdpipe", _fifoPath, target.Host };
         _sidecar = AirPlaySidecar.Start(exe, args, true, false, null, null);
         // Opening the FIFO blocks until the child reads it, so write the start commands off-thread.
         _ = Task.Run(() =>

@@ -36,7 +36,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
     /// Converts stereo 44.1 kHz to the graph's 48 kHz; the one instance is shared by the UDP and
     /// stdout loops, and only one of them runs per open.
     /// </summary>
-    private readonly LinearPcmResampler _toGraph = new(2, 44100, 48000);
+    private readonly LinearPcmResampler _toGraph = new(AirPlayPcm.Channels, AirPlayPcm.AirPlayRate, AirPlayPcm.GraphRate);
     /// <summary>
     /// Continuations run asynchronously so that completing this from the pump's packet callback
     /// does not run the ingest loop inline on the pump's thread. Each UxPlay open starts a new one.
@@ -351,7 +351,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
 
         // One read holds 100 ms of 44.1 kHz stereo 16-bit PCM: 44100 × 2 channels × 2 bytes / 10 =
         // 17640 bytes, which decodes to at most 8820 floats.
-        const int frameBytes = 44100 * 2 * 2 / 10; // 100 ms
+        const int frameBytes = AirPlayPcm.AirPlayRate * AirPlayPcm.Channels * 2 / 10; // 100 ms
         var buffer = new byte[frameBytes];
         var decode = new float[frameBytes / 2];
         // Bytes of an incomplete stereo frame (4 bytes) left at the end of a read; they are moved
@@ -390,8 +390,8 @@ public sealed class AirPlayReceiveSource : IMediaSource
         var frame = new AudioFrame
         {
             Interleaved = resampled,
-            Channels = 2,
-            SampleRate = 48000,
+            Channels = AirPlayPcm.Channels,
+            SampleRate = AirPlayPcm.GraphRate,
             TimestampUtc = DateTime.UtcNow,
         };
         lock (_gate) _audio = frame;
