@@ -67,9 +67,9 @@ public sealed class AirPlaySendSink : IMediaSink, IAsyncDisposable
 
             // A literal host:port is taken straight through; otherwise discover.
             AirPlayTarget target;
-            if (AirPlayTargetParser.TryParse(spec, out var storedTarget))
+            if (AirPlayTargetParser.TryParse(spec, out var parsed))
             {
-                target = storedTarget;
+                target = parsed;
             }
             else
             {
