@@ -214,7 +214,7 @@ public sealed class AirPlayReceiveSource : IMediaSource
                         _logger,
                         Math.Max(160, _def.Width),
                         Math.Max(90, _def.Height),
-                        "-protocol_whitelist file,udp,rtp,crypto -f sdp -fflags +genpts+discardcorrupt+nobuffer -probesize 500000 -analyzeduration 8000000 -use_wallclock_as_timestamps 1",
+                        AirPlayPcm.FfmpegRtpExtraArgs,
                         _def.ScaleVideo,
                         true,
                         false,
