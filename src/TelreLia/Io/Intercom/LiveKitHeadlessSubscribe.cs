@@ -90,7 +90,7 @@ internal static class LiveKitHeadlessSubscribe
             {
                 EnableRemoteTrackPublication = new EnableRemoteTrackPublicationRequest
                 {
-                    TrackPublicationHandle = (ulong)pubHid,
+                    TrackPublicationHandle = pubHid,
                     Enabled = true
                 }
             });
@@ -98,7 +98,7 @@ internal static class LiveKitHeadlessSubscribe
             {
                 UpdateRemoteTrackPublicationDimension = new UpdateRemoteTrackPublicationDimensionRequest
                 {
-                    TrackPublicationHandle = (ulong)pubHid,
+                    TrackPublicationHandle = pubHid,
                     Width = ProgramWidth,
                     Height = ProgramHeight
                 }
@@ -107,7 +107,7 @@ internal static class LiveKitHeadlessSubscribe
             {
                 SetRemoteTrackPublicationQuality = new SetRemoteTrackPublicationQualityRequest
                 {
-                    TrackPublicationHandle = (ulong)pubHid,
+                    TrackPublicationHandle = pubHid,
                     Quality = VideoQuality.QualityHigh
                 }
             });
@@ -121,7 +121,7 @@ internal static class LiveKitHeadlessSubscribe
             {
                 EnableRemoteTrack = new EnableRemoteTrackRequest
                 {
-                    TrackHandle = (ulong)trackHid,
+                    TrackHandle = trackHid,
                     Enabled = true
                 }
             });
