@@ -163,13 +163,13 @@ public sealed class LiveKitContributePublisher : IWebRtcFramePublisher, IAsyncDi
         }
 
         _pumpCts = new CancellationTokenSource();
-        CancellationToken linked = _pumpCts.Token;
+        CancellationToken pumpToken = _pumpCts.Token;
         // All pumps share one token so DisposeAsync stops them together. The mask pump starts only
         // in keyed mode, so submitted masks are never read otherwise.
-        Task hold = Task.Run(() => PumpHoldAsync(linked), linked);
-        Task fill = Task.Run(() => PumpFillAsync(linked), linked);
-        Task mask = keyed ? Task.Run(() => PumpMaskAsync(linked), linked) : Task.CompletedTask;
-        Task audio = Task.Run(() => PumpAudioAsync(linked), linked);
+        Task hold = Task.Run(() => PumpHoldAsync(pumpToken), pumpToken);
+        Task fill = Task.Run(() => PumpFillAsync(pumpToken), pumpToken);
+        Task mask = keyed ? Task.Run(() => PumpMaskAsync(pumpToken), pumpToken) : Task.CompletedTask;
+        Task audio = Task.Run(() => PumpAudioAsync(pumpToken), pumpToken);
         _pumps = Task.WhenAll(hold, fill, mask, audio);
     }
 
