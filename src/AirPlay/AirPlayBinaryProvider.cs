@@ -54,11 +54,10 @@ public sealed class AirPlayBinaryProvider
             return _uxplay;
         }
 
-        var custom = UxPlayEnv;
         var names = OperatingSystem.IsWindows()
             ? new[] { "uxplay.exe", "uxplay" }
             : new[] { "uxplay" };
-        var hit = FindNamed(custom, names);
+        var hit = FindNamed(UxPlayEnv, names);
         if (hit is not null)
         {
             _uxplay = hit;
@@ -75,11 +74,10 @@ public sealed class AirPlayBinaryProvider
             return _shairport;
         }
 
-        var custom = ShairportEnv;
         var names = OperatingSystem.IsWindows()
             ? new[] { "shairport-sync.exe", "shairport-sync" }
             : new[] { "shairport-sync" };
-        var hit = FindNamed(custom, names);
+        var hit = FindNamed(ShairportEnv, names);
         if (hit is not null)
         {
             _shairport = hit;
