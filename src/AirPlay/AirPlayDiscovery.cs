@@ -58,11 +58,10 @@ public static class AirPlayDiscovery
                 // The key is the friendly name, so the RAOP and AirPlay answers of one receiver
                 // ("MAC@Apple TV" and "Apple TV") merge into one entry. Two distinct receivers
                 // sharing a name also collapse into one.
-                var key = name;
                 var device = new AirPlayDevice(name, address.ToString(), port, service, 
                     true, service == "airplay", instance);
                 // Duplicate answers are resolved by Prefer instead of last-write-wins.
-                found.AddOrUpdate(key, device, (_, existing) => Prefer(existing, device));
+                found.AddOrUpdate(name, device, (_, existing) => Prefer(existing, device));
                 
             }
             catch (Exception ex)

@@ -31,7 +31,6 @@ public static class CastLan
     {
         if (Environment.GetEnvironmentVariable(HostEnv) is { Length: > 0 } configured)
             return configured.Trim();
-        var lan = FirstUnicastIpv4();
-        return lan ?? System.Net.IPAddress.Loopback.ToString();
+        return FirstUnicastIpv4() ?? System.Net.IPAddress.Loopback.ToString();
     }
 }
