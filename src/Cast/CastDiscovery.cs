@@ -64,12 +64,12 @@ public static class CastDiscovery
                 var txt = ReadTxt(records);
                 string id = Txt(txt, "id");
                 string model = Txt(txt, "md");
-                string friend = Txt(txt, "fn");
+                string friendlyName = Txt(txt, "fn");
                 // Prefers the TXT friendly name, then the instance label; the address string is
                 // the last resort when both are blank.
-                string display = string.IsNullOrWhiteSpace(friend)
+                string display = string.IsNullOrWhiteSpace(friendlyName)
                     ? AirPlay.AirPlayDiscovery.UnescapeDnsSdName(AirPlay.AirPlayDiscovery.InstanceLabel(name))
-                    : AirPlay.AirPlayDiscovery.UnescapeDnsSdName(friend);
+                    : AirPlay.AirPlayDiscovery.UnescapeDnsSdName(friendlyName);
                 if (string.IsNullOrWhiteSpace(display)) display = address.ToString();
 
                 var caps = ParseCapabilities(Txt(txt, "ca"));
