@@ -249,11 +249,11 @@ public sealed class CastHlsEncoder : IAsyncDisposable
 
     public void SendAudio(ReadOnlySpan<byte> pcm16)
     {
-        var ass = _audioStream;
-        if (ass is null || pcm16.IsEmpty) return;
+        var audio = _audioStream;
+        if (audio is null || pcm16.IsEmpty) return;
         lock (_audioGate)
         {
-            try { ass.Write(pcm16); }
+            try { audio.Write(pcm16); }
             catch { }
         }
     }
