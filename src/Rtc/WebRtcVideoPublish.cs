@@ -161,7 +161,7 @@ public sealed class WebRtcVideoPublish
         var pixels = (long)Math.Max(1, width) * Math.Max(1, height);
         // Linear in pixel rate: 1920x1080 at 30 fps gives 1.7M*2.25 = 3.825 Mbps; 640x360 gives
         // 425 kbps.
-        var bps = 1_700_000d * pixels / (double)(DefaultWidth * DefaultHeight)
+        var bps = 1_700_000d * pixels / (DefaultWidth * DefaultHeight)
             * (Math.Clamp(fps, 1, 60) / (double)DefaultFps);
         // The result always lands between 400 kbps and 4.5 Mbps.
         return (long)Math.Clamp(bps, 400_000d, 4_500_000d);

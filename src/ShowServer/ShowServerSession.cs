@@ -140,7 +140,7 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
         {
             var arr = await http.GetFromJsonAsync<List<JsonElement>>("/api/v1/webrtc/sources", Json, ct)
                           .ConfigureAwait(false) ?? new List<JsonElement>();
-            return (IReadOnlyList<WebRtcSourceInfo>)arr.Select(ParseSource).ToList();
+            return arr.Select(ParseSource).ToList();
         }, ct).ConfigureAwait(false);
     }
 
