@@ -175,7 +175,7 @@ internal static class AirPlayUxPlayArgs
     /// </summary>
     public static List<string> Build(string name, int audioPort, int? videoPort, int? rtspBasePort)
     {
-        var a = new List<string>
+        var args = new List<string>
         {
             "-n", name, "-nh",
             "-vsync", "no",
@@ -184,18 +184,18 @@ internal static class AirPlayUxPlayArgs
         };
         // Without a video port UxPlay is told not to open a video sink.
         if (videoPort is int vp)
-            a.AddRange(["-vrtp", $"config-interval=1 pt=96 ! udpsink host=127.0.0.1 port={vp} sync=false async=false"]);
+            args.AddRange(["-vrtp", $"config-interval=1 pt=96 ! udpsink host=127.0.0.1 port={vp} sync=false async=false"]);
         else
-            a.AddRange(["-vs", "0"]);
+            args.AddRange(["-vs", "0"]);
 
-        if (rtspBasePort is int base_)
+        if (rtspBasePort is int basePort)
         {
             // The range leaves room for UxPlay's consecutive ports above the base; values outside
             // it are dropped silently and UxPlay keeps its own default.
-            if (base_ > 1024 && base_ < 65533)
-                a.AddRange(["-p", base_.ToString()]);
+            if (basePort > 1024 && basePort < 65533)
+                args.AddRange(["-p", basePort.ToString()]);
         }
-        return a;
+        return args;
     }
 }
 
