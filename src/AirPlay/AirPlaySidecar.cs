@@ -256,7 +256,7 @@ internal sealed class AirPlayUdpPump : IAsyncDisposable
     /// </summary>
     private readonly IPEndPoint _dest;
     private UdpClient? _out;
-    private bool _pump;
+    private bool _forwarding;
     private readonly object _gate = new();
     private readonly List<byte[]> _hold = [];
 
@@ -293,7 +293,7 @@ internal sealed class AirPlayUdpPump : IAsyncDisposable
             lock (_gate)
             {
                 PacketsReceived++;
-                if (_pump && _out is not null)
+                if (_forwarding && _out is not null)
                     outBuf = datagram.Buffer; // whole packet: ffmpeg strips the RTP header itself
                 else if (_hold.Count < 192) // bounded backlog before forwarding starts
                     _hold.Add(datagram.Buffer.ToArray());
@@ -325,7 +325,7 @@ internal sealed class AirPlayUdpPump : IAsyncDisposable
             // Flushing inside the lock sends held packets before any live packet, keeping RTP
             // order.
             _out ??= new UdpClient();
-            _pump = true;
+            _forwarding = true;
             foreach (var held in _hold)
             {
                 try { _out.Send(held, held.Length, _dest); }
@@ -340,7 +340,7 @@ internal sealed class AirPlayUdpPump : IAsyncDisposable
     {
         lock (_gate)
         {
-            _pump = false;
+            _forwarding = false;
         }
     }
 
