@@ -645,7 +645,7 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
                 break;
             }
 
-            HttpClient? h;
+            HttpClient? http;
             lock (_gate)
             {
                 if (!_wantConnected)
@@ -654,12 +654,12 @@ public sealed class ShowServerSession : IShowServerSession, IAsyncDisposable
                 // reconnect loop do not race to replace the client.
                 if (_reconnecting || !_connected || _http is null)
                     continue;
-                h = _http;
+                http = _http;
             }
 
             try
             {
-                using var probe = await h.GetAsync("/api/v1/webrtc/sources", ct).ConfigureAwait(false);
+                using var probe = await http.GetAsync("/api/v1/webrtc/sources", ct).ConfigureAwait(false);
                 int code = (int)probe.StatusCode;
                 bool expired = code == 401 || code == 403;
                 if (expired)
