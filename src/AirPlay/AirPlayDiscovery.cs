@@ -299,15 +299,15 @@ public static class AirPlayDiscovery
     /// When both services are answered for one receiver, keep the RAOP record;
     /// otherwise take the newer record unless it carries no port.
     /// </summary>
-    private static AirPlayDevice Prefer(AirPlayDevice a, AirPlayDevice b)
+    private static AirPlayDevice Prefer(AirPlayDevice existing, AirPlayDevice newer)
     {
         // RAOP wins over AirPlay for the same name regardless of arrival order. Between records of
         // the same service the later one wins unless its port is zero.
-        if (a.Service == "raop" && b.Service != "raop")
-            return a;
-        if (b.Service == "raop" && a.Service != "raop")
-            return b;
+        if (existing.Service == "raop" && newer.Service != "raop")
+            return existing;
+        if (newer.Service == "raop" && existing.Service != "raop")
+            return newer;
         
-        return b.Port > 0 ? b : a;
+        return newer.Port > 0 ? newer : existing;
     }
 }
