@@ -12,7 +12,6 @@ using TelreLia.MediaNode.Graph;
 using TelreLia.MediaNode.Ipc;
 using TelreLia.MediaNode.Osc;
 using TelreLia.MediaNode.Protocol;
-using TelreLia.MediaNode.Ptz;
 using TelreLia.MediaNode.Rtc;
 using Grpc.Core;
 using Microsoft.AspNetCore.Builder;
