@@ -2,6 +2,7 @@ using System.CommandLine;
 
 using TelreLia.MediaNode.Graph;
 using TelreLia.MediaNode.Host;
+using TelreLia.MediaNode.Osc;
 using TelreLia.MediaNode.Protocol;
 
 using Microsoft.Extensions.Logging;
@@ -18,7 +19,7 @@ public static class Program
     {
         var listenOption = new Option<string>(
             "--listen",
-            () => $"http://127.0.0.1:{47821}",
+            () => $"http://127.0.0.1:{MediaNodeListenOptions.DefaultPort}",
             "HTTP bind URL. Loopback (http://127.0.0.1:47821) is the default; use http://0.0.0.0:PORT to listen on all interfaces.");
 
         var unixOption = new Option<string?>(
@@ -29,7 +30,7 @@ public static class Program
         var noListenOption = new Option<bool>("--no-listen", "Do not start the HTTP control plane (config/ticks only).");
 
         var oscOption = new Option<bool>("--osc", "Enable OSC UDP control plane (no thumbnails or media payloads).");
-        var oscPortOption = new Option<int>("--osc-port", () => 8000, "OSC UDP listen port.");
+        var oscPortOption = new Option<int>("--osc-port", () => OscListenOptions.DefaultPort, "OSC UDP listen port.");
         var oscBindOption = new Option<string>("--osc-bind", () => "127.0.0.1", "OSC bind address (127.0.0.1 or 0.0.0.0).");
 
         var configOption = new Option<FileInfo?>(

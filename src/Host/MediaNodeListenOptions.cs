@@ -1,3 +1,5 @@
+using TelreLia.MediaNode.Osc;
+
 namespace TelreLia.MediaNode.Host;
 
 /// <summary>
@@ -22,7 +24,7 @@ public sealed class MediaNodeListenOptions
     public bool Listen { get; init; } = true;
 
     /// <summary>UDP port for the OSC listener.</summary>
-    public int OscPort { get; init; } = 8000;
+    public int OscPort { get; init; } = OscListenOptions.DefaultPort;
 
     /// <summary>Address the OSC listener binds to.</summary>
     public string OscBindAddress { get; init; } = "127.0.0.1";
