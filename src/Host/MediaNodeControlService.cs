@@ -1,4 +1,5 @@
 using TelreLia.MediaNode.Graph;
+using TelreLia.MediaNode.Ipc;
 using TelreLia.MediaNode.Protocol;
 using TelreLia.MediaNode.AirPlay;
 using TelreLia.MediaNode.Cast;
@@ -112,7 +113,7 @@ public sealed class MediaNodeControlService : MediaNodeControl.MediaNodeControlB
         {
             SourceId = request.SourceId,
             Path = ring.Path,
-            HeaderBytes = 4096,
+            HeaderBytes = SharedMemoryFrameRing.HeaderBytes,
             SlotCount = ring.SlotCount,
             SlotBytes = ring.SlotBytes,
         });

@@ -440,7 +440,7 @@ public sealed class MediaNodeHost : IAsyncDisposable
             {
                 sourceId = body.SourceId,
                 path = ring.Path,
-                headerBytes = 4096,
+                headerBytes = SharedMemoryFrameRing.HeaderBytes,
                 slotCount = ring.SlotCount,
                 slotBytes = ring.SlotBytes,
             }, json);
