@@ -1140,7 +1140,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
             _lastTickMs = totalMs;
             // Same 80/20 smoothing as per-slot loads; a zero average means nothing recorded yet,
             // so the first tick's time is taken as is.
-            _ewmaTickMs = _ewmaTickMs <= 0 ? _lastTickMs : _ewmaTickMs * 0.8 + _lastTickMs * 0.2;
+            _ewmaTickMs = _ewmaTickMs <= 0 ? _lastTickMs : _ewmaTickMs * EwmaKeep + _lastTickMs * EwmaNew;
             foreach (var (id, ms) in sourceLoadNow)
                 TouchEwma(_sourceLoad, id,
                     _sources.TryGetValue(id, out var s) ? s.Kind : _sourceDefs.TryGetValue(id, out var sd) ? sd.Kind : null,
