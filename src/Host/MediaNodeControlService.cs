@@ -381,7 +381,7 @@ public sealed class MediaNodeControlService : MediaNodeControl.MediaNodeControlB
         var id = string.IsNullOrWhiteSpace(request.Id)
             ? $"webrtc-{Guid.NewGuid():N}"[..16]
             : request.Id;
-        var displayName = string.IsNullOrWhiteSpace(request.Label) ? request.DisplayName : request.Label;
+        var label = string.IsNullOrWhiteSpace(request.Label) ? request.DisplayName : request.Label;
         // The stored definition supplies the values for any optional field the request leaves
         // unset, so a restart with a partial request keeps the earlier size, rate, identity and
         // delays.
@@ -399,7 +399,7 @@ public sealed class MediaNodeControlService : MediaNodeControl.MediaNodeControlB
         {
             Id = id,
             Kind = "webrtc",
-            Label = string.IsNullOrWhiteSpace(displayName) ? id : displayName,
+            Label = string.IsNullOrWhiteSpace(label) ? id : label,
             Name = request.DisplayName,
             DisplayName = request.DisplayName,
             Identity = !string.IsNullOrWhiteSpace(request.Identity) ? request.Identity : stored?.Identity,
