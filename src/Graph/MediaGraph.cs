@@ -1018,7 +1018,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
         }
 
         var fresh = 0;
-        var pDelivered = new Dictionary<string, VideoFrame?>(StringComparer.Ordinal);
+        var vDelivered = new Dictionary<string, VideoFrame?>(StringComparer.Ordinal);
         var aDelivered = new Dictionary<string, AudioFrame?>(StringComparer.Ordinal);
         var pulledSinkV = new HashSet<string>(StringComparer.Ordinal);
         var pulledSinkA = new HashSet<string>(StringComparer.Ordinal);
@@ -1029,12 +1029,12 @@ public sealed partial class MediaGraph : IAsyncDisposable
             if (!sinkById.TryGetValue(sinkId, out var sink))
                 continue;
             var sw = Stopwatch.StartNew();
-            var sourceDefined = false;
+            var videoSourceDefined = false;
             var audioSourceDefined = false;
             if (!string.IsNullOrEmpty(videoInput))
             {
                 lock (_gate)
-                    sourceDefined = _sources.ContainsKey(videoInput);
+                    videoSourceDefined = _sources.ContainsKey(videoInput);
             }
             if (!string.IsNullOrEmpty(audioInput))
             {
@@ -1043,14 +1043,14 @@ public sealed partial class MediaGraph : IAsyncDisposable
             }
             // A route pointing at an input that is no longer live drops to black/silence; an empty
             // route means nothing is sent at all.
-            var dropVideo = !string.IsNullOrEmpty(videoInput) && !sourceDefined;
+            var dropVideo = !string.IsNullOrEmpty(videoInput) && !videoSourceDefined;
             var dropAudio = !string.IsNullOrEmpty(audioInput) && !audioSourceDefined;
 
             VideoFrame? v = null;
             AudioFrame? a = null;
             // A null pull means no new frame this tick; the sink then simply receives nothing
             // rather than a repeat.
-            if (sourceDefined && pulledV.TryGetValue(videoInput!, out var vf) && vf is not null)
+            if (videoSourceDefined && pulledV.TryGetValue(videoInput!, out var vf) && vf is not null)
                 v = vf;
             if (audioSourceDefined && pulledA.TryGetValue(audioInput!, out var af) && af is not null)
                 a = af;
@@ -1100,7 +1100,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
                 if (v is not null)
                 {
                     sink.SubmitVideo(v);
-                    pDelivered[sinkId] = v;
+                    vDelivered[sinkId] = v;
                     // Video and audio each count once, so one sink receiving both adds 2 to the
                     // return value.
                     fresh++;
@@ -1155,7 +1155,7 @@ public sealed partial class MediaGraph : IAsyncDisposable
             {
                 if (pulledSinkV.Contains(id))
                 {
-                    if (pDelivered.TryGetValue(id, out var f))
+                    if (vDelivered.TryGetValue(id, out var f))
                         _lastSinkVideo[id] = f;
                 }
                 else
