@@ -22,9 +22,9 @@ public sealed class OscCommandDispatcher
     public const float PtzNudgeSpeed = 0.2f;
 
     private readonly MediaGraph _graph;
-    private readonly Microsoft.Extensions.Logging.ILogger? _logger;
+    private readonly ILogger? _logger;
 
-    public OscCommandDispatcher(MediaGraph graph, Microsoft.Extensions.Logging.ILogger? logger = null)
+    public OscCommandDispatcher(MediaGraph graph, ILogger? logger = null)
     {
         _graph = graph;
         _logger = logger;
